@@ -1,0 +1,154 @@
+using GalnoZo.DAL;
+using GalnoZo.Entity;
+using log4net;
+using Newtonsoft.Json;
+using SDCS;
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+
+/// <summary>
+/// 指配算法,软件框架方法类
+/// </summary>
+/// <returns></returns>
+namespace GalnoZo.Com
+{
+    public class ComMethod
+    {
+        #region 加载客户听力数据
+        /// <summary>
+        /// 加载客户听力数据
+        /// </summary>
+        /// <param name="customerID"></param>
+        /// <returns></returns>
+        public Listening_Info GetListening(String customerID)
+        {
+            Listening_Info listInfo = new Listening_Info();
+            DALUtlity dal = new DALUtlity();
+            DataTable dt = dal.GetListening_Info(customerID);
+            if (dt != null && dt.Rows.Count > 0)
+            {
+                DataRow row = dt.Rows[0];
+                listInfo.CustomerID = row["CustomerID"].ToString();
+                HearingData hearData = new HearingData();
+                hearData.FittingEar = row["FittingEar"].ToString();
+                Audiometry audiometry = new Audiometry();
+
+
+                // Each row holds one curve with eight points. Its columnType decides which field
+                // of hearData or audiometry receives it. Rows with an unknown type are ignored,
+                // and a later row with the same type overwrites an earlier one.
+                DataTable dtListColumn = dal.GetListeningArray_Info(customerID, "");
+                foreach (DataRow rw in dtListColumn.Rows)
+                {
+                    string columnType = rw["columnType"].ToString();
+                    // Air, bone and audiometry curves keep nulls so that untested points stay
+                    // distinct. Mask curves use HearAir, where a missing value becomes 0.
+                    int?[] NullHearAir = new int?[] { Tool.ToIntNullAble(rw["ArrayOne"]),
+                                                Tool.ToIntNullAble(rw["ArrayTwo"]),
+                                                Tool.ToIntNullAble(rw["ArrayThree"]),
+                                                Tool.ToIntNullAble(rw["ArrayFour"]),
+                                                Tool.ToIntNullAble(rw["ArrayFive"]),
+                                                Tool.ToIntNullAble(rw["ArrayFix"]),
+                                                Tool.ToIntNullAble(rw["ArraySeven"]),
+                                                Tool.ToIntNullAble(rw["ArrayEight"])};
+
+                    int[] HearAir = new int[] { Tool.ToInt(rw["ArrayOne"],0),
+                                                Tool.ToInt(rw["ArrayTwo"],0),
+                                                Tool.ToInt(rw["ArrayThree"],0),
+                                                Tool.ToInt(rw["ArrayFour"],0),
+                                                Tool.ToInt(rw["ArrayFive"],0),
+                                                Tool.ToInt(rw["ArrayFix"],0),
+                                                Tool.ToInt(rw["ArraySeven"],0),
+                                                Tool.ToInt(rw["ArrayEight"],0)};
+
+                    if (columnType == "HearingAir_L")
+                    {
+                        hearData.HearingAir_L = NullHearAir;
+                    }
+                    else if (columnType == "HearingAir_R")
+                    {
+                        hearData.HearingAir_R = NullHearAir;
+                    }
+                    else if (columnType == "HearingBone_L")
+                    {
+                        hearData.HearingBone_L = NullHearAir;
+                    }
+                    else if (columnType == "HearingBone_R")
+                    {
+                        hearData.HearingBone_R = NullHearAir;
+                    }
+                    else if (columnType == "MaskAir_L")
+                    {
+                        hearData.MaskAir_L = HearAir;
+                    }
+                    else if (columnType == "MaskAir_R")
+                    {
+                        hearData.MaskAir_R = HearAir;
+                    }
+                    else if (columnType == "MaskBone_L")
+                    {
+                        hearData.MaskBone_L = HearAir;
+                    }
+                    else if (columnType == "MaskBone_R")
+                    {
+                        hearData.MaskBone_R = HearAir;
+                    }
+                    else if (columnType == "Audiometry_L")
+                    {
+                        audiometry.Audiometry_L = NullHearAir;
+                    }
+                    else if (columnType == "Audiometry_R")
+                    {
+                        audiometry.Audiometry_R = NullHearAir;
+                    }
+                }
+
+                listInfo.HearingData = hearData;
+                listInfo.Audiometry = audiometry;
+            }
+            return listInfo;
+        }
+
+        #endregion
+
+
+        #region 获取文件的 MD5 哈希值
+        /// <summary>
+        /// 获取文件的 MD5 哈希值--仅用于BIN文件
+        /// </summary>
+        /// <param name="file">文件绝对路径</param>
+        /// <returns>MD5 哈希值</returns>
+        public string GetMD5HashFromFile(string file)
+        {
+            try
+            {
+                StringBuilder sb = new StringBuilder();
+                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read))
+                {
+                    MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                    byte[] retVal = md5.ComputeHash(fs);
+                    fs.Close();
+                    for (int i = 0; i < retVal.Length; i++)
+                    {
+                        sb.Append(retVal[i].ToString("x2"));
+                    }
+                }
+                return sb.ToString();
+            }
+            catch (Exception ex)
+            {
+                // The original exception is not kept as an inner exception. Only its message
+                // survives.
+                throw new Exception("GetMD5HashFromFile() fail,error:" + ex.Message);
+            }
+        }
+        #endregion
+
+
+
+    }
+}
