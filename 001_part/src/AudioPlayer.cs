@@ -73,7 +73,7 @@ public class AudioPlayer
         else
         {
             // Setter range: 0 or above gives full scale 8388607, and below -138.47 gives 0.
-            return (int)(8388607 * Math.Exp(volume / 20));
+            return (int)(8388607 * Math.Pow(10, volume / 20));
         }
     }
 
@@ -81,7 +81,7 @@ public class AudioPlayer
     {
         // Inverse of the setter formula, so within range a value set reads back unchanged; a
         // stored 0 reads as negative infinity.
-        return 20 * Math.Log(volume / 8388607.0);
+        return 20 * Math.Log10(volume / 8388607.0);
     }
 
     /// <summary>
