@@ -324,9 +324,9 @@ namespace NoahLink
 
         internal static bool PathsEqual(string p1, string p2)
         {
-            // Compares full paths ignoring case and trailing backslashes, so "C:\a\" equals
+            // Compares full paths ignoring case and trailing separators, so "C:\a\" equals
             // "c:\A".
-            return string.Compare(Path.GetFullPath(p1).TrimEnd('\\'), Path.GetFullPath(p2).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0;
+            return string.Compare(Path.GetFullPath(p1).TrimEnd('\\', '/'), Path.GetFullPath(p2).TrimEnd('\\', '/'), StringComparison.InvariantCultureIgnoreCase) == 0;
         }
         #endregion
 
@@ -724,6 +724,9 @@ namespace NoahLink
                 set { SetTarget(m_hDeviceFoundHandler, value); }
             }
 
+            // Not inlined: Mono would otherwise load the driver's types while compiling
+            // GetSharedInstance, before AssemblyLoadResolve has installed the resolver.
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             internal bool IsValid()
             {
                 return CpDevice != null;
