@@ -8,7 +8,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Management;
-using SDCS;
+using SDLib;
 using Newtonsoft.Json;
 using System.ServiceModel.Web;
 using System.ServiceModel.Activation;

@@ -2,7 +2,7 @@ using GalnoZo.DAL;
 using GalnoZo.Entity;
 using log4net;
 using Newtonsoft.Json;
-using SDCS;
+using SDLib;
 using System;
 using System.Data;
 using System.IO;

@@ -60,7 +60,7 @@ namespace GalnoZo.Com
             {
                 _productmanager = productManager;
                 SDLib.IDeviceInfo device1 = null;
-                if (port == SDLib.CommunicationPort.LEFT_BUD)
+                if (port == SDLib.CommunicationPort.kLeft)
                 {
                     if (this._LCommAdaptor != null)
                     {
@@ -93,11 +93,11 @@ namespace GalnoZo.Com
                 {
                     ThrowErrMessage("The device does not match the selected product. Please check and select the correct product for the device.");
                 }
-                UnlockParameter(port == SDLib.CommunicationPort.LEFT_BUD ? this._LCommAdaptor : this._RCommAdaptor, objProductEntity);
+                UnlockParameter(port == SDLib.CommunicationPort.kLeft ? this._LCommAdaptor : this._RCommAdaptor, objProductEntity);
             }
             catch (Exception ex)
             {
-                Close(port == SDLib.CommunicationPort.LEFT_BUD ? 0 : 1);
+                Close(port == SDLib.CommunicationPort.kLeft ? 0 : 1);
                 ThrowErrMessage(ex.Message);
             }
             return true;

@@ -1,6 +1,5 @@
 using GalnoZo.Entity;
-using SDCS;
-using SDCS.Encryption;
+using SDLib;
 using log4net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;

@@ -1,0 +1,61 @@
+using System.Runtime.InteropServices;
+
+namespace GalnoZo.Com
+{
+    /// <summary>
+    /// What voxctrl_call answers.
+    /// </summary>
+    public enum V_CALL_RET_T
+    {
+        V_CALL_RET_SUCCEED = 0,
+        V_CALL_RET_FAILED = 1,
+        V_CALL_RET_PARAM_ERROR = 2
+    }
+
+    /// <summary>
+    /// What voxctrl_rsp answers.
+    /// </summary>
+    public enum V_RSP_RET_T
+    {
+        V_RSP_RET_SUCCEED = 0,
+        V_RSP_RET_FAILED = 1,
+        V_RSP_RET_PARAM_ERROR = 2
+    }
+
+    public enum V_StatisticsBoard_OPTION_T
+    {
+        V_StatisticsBoard_OPTION_START = 0,
+        V_StatisticsBoard_OPTION_STOP = 1,
+        V_StatisticsBoard_OPTION_READ = 2,
+        V_StatisticsBoard_OPTION_CLEAR = 3
+    }
+
+    public enum V_TrialPeriod_OPTION_T
+    {
+        V_TrialPeriod_OPTION_APPLY = 0,
+        V_TrialPeriod_OPTION_READ = 1,
+        V_TrialPeriod_OPTION_CLEAR = 2
+    }
+
+    public enum V_DeviceMute_OPTION_T
+    {
+        V_DeviceMute_OPTION_MUTE_ALL = 0,
+        V_DeviceMute_OPTION_MUTE_L = 1,
+        V_DeviceMute_OPTION_MUTE_R = 2,
+        V_DeviceMute_OPTION_UNMUTE_ALL = 3
+    }
+
+    /// <summary>
+    /// The 8-byte header that leads every big-data frame (tags 0x01/0x2E and 0x01/0x802E).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct fit_para_header_t
+    {
+        public ushort magic_data;
+        public byte data_type;
+        public byte sum_pack;
+        public byte index_pack;
+        public byte reserved;
+        public short len;
+    }
+}

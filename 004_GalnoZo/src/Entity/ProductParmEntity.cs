@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+namespace GalnoZo.Entity
+{
+    /// <summary>
+    /// The parameters of an old-service product that the front end shows.
+    /// </summary>
+    public class ProductParmEntity
+    {
+        public string ProductID { get; set; }
+
+        public int FreqNum { get; set; }
+
+        public int[] FreqPts { get; set; }
+
+        public int DevType { get; set; }
+
+        public int AudiometerMin { get; set; }
+
+        public int AudiometerMax { get; set; }
+
+        public int ModeNum { get; set; }
+
+        public string[] ModeName { get; set; }
+
+        public int Allow_MicDirection { get; set; }
+
+        public int Allow_SceneAI { get; set; }
+
+        public int Allow_SpecialFlag { get; set; }
+
+        public int MicDirectionNum { get; set; }
+
+        public string[] MicDirectionName { get; set; }
+
+        public int SceneAI_Default { get; set; }
+
+        public int[] MicDirection_Default { get; set; }
+
+        public List<Formula> Formula_List { get; set; }
+
+        public int Formula_Default { get; set; }
+    }
+}

@@ -1,0 +1,58 @@
+using GalnoZo.Business;
+using GalnoZo.Com;
+using GalnoZo.DAL;
+using GalnoZo.Properties;
+using System;
+using System.IO;
+using System.ServiceModel.Web;
+using System.Threading;
+
+namespace GalnoZo
+{
+    /// <summary>
+    /// The service host: both services on 127.0.0.1 at the port of the settings, the old one
+    /// under /ApiService/ and the new one under /ApiServiceNew/, until CloseService or Ctrl+C.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            BasicConstant.DB_File = Folder(Settings.Default.DataFolder);
+            BasicConstant.SourcePath = Folder(Settings.Default.ResourceFolder);
+            DALUtlity.CreateDatabase(BasicConstant.DB_File + "IxreViaSQL.DB");
+            DALUtlity.CreateDatabase(AppDomain.CurrentDomain.BaseDirectory + "Localization/Temp_IxreViaSQL.DB");
+            BasicConstant.LoadProducts();
+
+            string root = "http://127.0.0.1:" + Settings.Default.Port + "/";
+            WebServiceHost oldHost = new WebServiceHost(typeof(ApiServiceDelegate), new Uri(root + "ApiService/"));
+            WebServiceHost newHost = new WebServiceHost(typeof(ApiServiceNewDelegate), new Uri(root + "ApiServiceNew/"));
+            oldHost.Open();
+            newHost.Open();
+            string listening = string.Format("Listening on {0}ApiService/ and {0}ApiServiceNew/ (data in {1})", root, BasicConstant.DB_File);
+            Loger.instance.Value.Info(listening);
+            Console.WriteLine(listening);
+
+            ManualResetEvent stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            stop.WaitOne();
+            newHost.Close();
+            oldHost.Close();
+            return 0;
+        }
+
+        /// <summary>
+        /// The folder's full path with a separator at its end; a relative one is taken from the
+        /// program's folder.
+        /// </summary>
+        private static string Folder(string folder)
+        {
+            string path = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder));
+            Directory.CreateDirectory(path);
+            return path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        }
+    }
+}
