@@ -17,21 +17,7 @@ namespace GalnoZo
     {
         public static int Main(string[] args)
         {
-            BasicConstant.DB_File = Folder(Settings.Default.DataFolder);
-            BasicConstant.SourcePath = Folder(Settings.Default.ResourceFolder);
-            DALUtlity.CreateDatabase(BasicConstant.DB_File + "IxreViaSQL.DB");
-            DALUtlity.CreateDatabase(AppDomain.CurrentDomain.BaseDirectory + "Localization/Temp_IxreViaSQL.DB");
-            BasicConstant.LoadProducts();
-
-            string root = "http://127.0.0.1:" + Settings.Default.Port + "/";
-            WebServiceHost oldHost = new WebServiceHost(typeof(ApiServiceDelegate), new Uri(root + "ApiService/"));
-            WebServiceHost newHost = new WebServiceHost(typeof(ApiServiceNewDelegate), new Uri(root + "ApiServiceNew/"));
-            oldHost.Open();
-            newHost.Open();
-            string listening = string.Format("Listening on {0}ApiService/ and {0}ApiServiceNew/ (data in {1})", root, BasicConstant.DB_File);
-            Loger.instance.Value.Info(listening);
-            Console.WriteLine(listening);
-
+            WebServiceHost[] hosts = Start(Settings.Default.DataFolder, Settings.Default.ResourceFolder, Settings.Default.Port);
             ManualResetEvent stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
             {
@@ -39,9 +25,39 @@ namespace GalnoZo
                 stop.Set();
             };
             stop.WaitOne();
-            newHost.Close();
-            oldHost.Close();
+            foreach (WebServiceHost host in hosts)
+            {
+                host.Close();
+            }
             return 0;
+        }
+
+        /// <summary>
+        /// Makes the database and the export template when they are missing, loads the products
+        /// and opens both services.
+        /// </summary>
+        public static WebServiceHost[] Start(string dataFolder, string resourceFolder, int port)
+        {
+            BasicConstant.DB_File = Folder(dataFolder);
+            BasicConstant.SourcePath = Folder(resourceFolder);
+            DALUtlity.CreateDatabase(BasicConstant.DB_File + "IxreViaSQL.DB");
+            DALUtlity.CreateDatabase(AppDomain.CurrentDomain.BaseDirectory + "Localization/Temp_IxreViaSQL.DB");
+            BasicConstant.LoadProducts();
+
+            string root = "http://127.0.0.1:" + port + "/";
+            WebServiceHost[] hosts =
+            {
+                new WebServiceHost(typeof(ApiServiceDelegate), new Uri(root + "ApiService/")),
+                new WebServiceHost(typeof(ApiServiceNewDelegate), new Uri(root + "ApiServiceNew/"))
+            };
+            foreach (WebServiceHost host in hosts)
+            {
+                host.Open();
+            }
+            string listening = string.Format("Listening on {0}ApiService/ and {0}ApiServiceNew/ (data in {1})", root, BasicConstant.DB_File);
+            Loger.instance.Value.Info(listening);
+            Console.WriteLine(listening);
+            return hosts;
         }
 
         /// <summary>

@@ -810,7 +810,7 @@ namespace GalnoZo.Business
                     // stored ProductID yields empty data, which means no product has been chosen.
                     if (!string.IsNullOrEmpty(dt.Rows[0]["ProductID"].ToString()))
                     {
-                        result.data = "{\"ProductID\":\"" + dt.Rows[0]["ProductID"].ToString() + "\";" +
+                        result.data = "{\"ProductID\":\"" + dt.Rows[0]["ProductID"].ToString() + "\"," +
                             "\"TryOutUID\":\"" + dt.Rows[0]["TryOutUID"].ToString() + "\"}";
                     }
                     else
