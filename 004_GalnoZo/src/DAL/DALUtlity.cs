@@ -312,6 +312,17 @@ namespace GalnoZo.DAL
         }
 
         /// <summary>
+        /// Stores a measured feedback path of one ear (L or R) in one memory.
+        /// </summary>
+        public bool UpdateFeedBack_Info(string customerID, string columnType, int memory, double[] values)
+        {
+            List<SQLiteParameter> parms = new List<SQLiteParameter> { P("@CustomerID", customerID), P("@ColumnType", columnType), P("@Memory", memory) };
+            parms.AddRange(values.Select((v, i) => P("@Array_" + (i + 1), v)));
+            string columns = string.Join(", ", Enumerable.Range(1, values.Length).Select(i => "Array_" + i));
+            return SQLHelp.ExecuteNonQuery("INSERT OR REPLACE INTO FeedBackArray_Info (CustomerID, ColumnType, Memory, " + columns + ") VALUES (@CustomerID, @ColumnType, @Memory, @" + columns.Replace(", ", ", @") + ")", parms.ToArray());
+        }
+
+        /// <summary>
         /// The fitting values stored in the Personalize_Info row; the new service stores more.
         /// </summary>
         protected virtual Dictionary<string, object> GlobalColumns(Personalize_Info info)
