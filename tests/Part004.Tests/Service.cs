@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -102,6 +103,40 @@ namespace Part004.Tests
         public bool DockingManagerLoaded
         {
             get { return ComputeDockingManager.instance != null; }
+        }
+
+        /// <summary>
+        /// Adds a product of the old service for the devices' library (4660) with other keys,
+        /// with a library file when given one to copy.
+        /// </summary>
+        public void AddProduct(string productID, string copyLibraryOf, string key)
+        {
+            BasicConstant.productList.Add(new ProductEntity { ProductID = productID, LibraryID = "4660", KeyDevInt0 = key, KeyDevInt1 = key, KeyDevInt2 = key, KeyDevInt3 = key, FreqPts = BasicConstant.productList[0].FreqPts });
+            if (copyLibraryOf != null)
+            {
+                System.IO.File.Copy(BasicConstant.SourcePath + "_" + copyLibraryOf + ".library", BasicConstant.SourcePath + "_" + productID + ".library", true);
+            }
+        }
+
+        /// <summary>
+        /// Writes the left device through the old service while its progress is read as the
+        /// front end reads it; answers the progress values seen, the last after the write.
+        /// </summary>
+        public int[] WriteLeftWithProgress()
+        {
+            List<int> seen = new List<int>();
+            System.Threading.Tasks.Task<ResultEntity> write = System.Threading.Tasks.Task.Run(() => new GalnoZo.Business.ApiServiceDelegate().WriteParm(new ConnectEntity { CommunicationPort = 0 }));
+            while (!write.IsCompleted)
+            {
+                seen.Add(int.Parse(new GalnoZo.Business.ApiServiceDelegate().GetDownloadSchedule().data));
+                System.Threading.Thread.Sleep(5);
+            }
+            if (write.Result.data != "1")
+            {
+                throw new Exception(write.Result.message);
+            }
+            seen.Add(int.Parse(new GalnoZo.Business.ApiServiceDelegate().GetDownloadSchedule().data));
+            return seen.ToArray();
         }
     }
 }
