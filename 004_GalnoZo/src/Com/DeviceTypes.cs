@@ -22,6 +22,29 @@ namespace GalnoZo.Com
         V_RSP_RET_PARAM_ERROR = 2
     }
 
+    /// <summary>
+    /// The functions of the fitting library (func_type of voxctrl_call and voxctrl_rsp); the
+    /// first two are calculated by the library, the others are commands to the earbuds.
+    /// </summary>
+    public enum V_FUNC_TYPE_T
+    {
+        V_FUNC_PLUGIN_PRODUCT = 1,
+        V_FUNC_FITTING_CALCULATION = 2,
+        V_FUNC_WRITE_PARAM = 3,
+        V_FUNC_READ_PARAM = 4,
+        V_FUNC_FAST_DOWNLOAD = 5,
+        V_FUNC_TONE_START = 6,
+        V_FUNC_TONE_PLAY = 7,
+        V_FUNC_TONE_STOP = 8,
+        V_FUNC_FEEDBACK_INIT = 9,
+        V_FUNC_FEEDBACK_START = 10,
+        V_FUNC_FEEDBACK_END = 11,
+        V_FUNC_STATISTICS = 12,
+        V_FUNC_TRIAL_PERIOD = 13,
+        V_FUNC_VOLUME_CONTROL = 14,
+        V_FUNC_MUTE = 15
+    }
+
     public enum V_StatisticsBoard_OPTION_T
     {
         V_StatisticsBoard_OPTION_START = 0,

@@ -48,5 +48,13 @@ namespace GalnoZo.DAL
             return SQLHelp.ExecuteNonQuery("UPDATE Personalize_Info SET ProductID = @ProductID, TryOutUID = @TryOutUID WHERE CustomerID = @CustomerID",
                 new[] { P("@CustomerID", info.CustomerID), P("@ProductID", info.ProductID), P("@TryOutUID", info.TryOutUID ?? string.Empty) });
         }
+
+        /// <summary>
+        /// Every feedback path measured for the client, by ear and memory.
+        /// </summary>
+        public DataTable GetFeedBackMemory_Info(string customerID)
+        {
+            return SQLHelp.ExecuteQueryParas("SELECT * FROM FeedBackArray_Info WHERE CustomerID = @CustomerID ORDER BY ColumnType, Memory", new[] { P("@CustomerID", customerID) });
+        }
     }
 }
