@@ -95,7 +95,7 @@ namespace Part004.Tests
         public void WritesPutTheFittingInTheDevicesWithProgress()
         {
             Personalize_Info fitting = Fitted();
-            int[] progress = Started.Value.WriteLeftWithProgress();
+            int[] progress = Started.Value.WriteLeftWithProgress(false);
             Assert.Contains(progress, p => p > 0 && p < 100);
             Assert.Equal(100, progress.Last());
             Assert.Equal("1", Get(Old, "WriteParamAll").data);

@@ -105,6 +105,21 @@ namespace Part004.Tests
             get { return ComputeDockingManager.instance != null; }
         }
 
+        public bool UsbRemoved
+        {
+            set { ProductManagerNew.Instance._usbRemove = value; }
+        }
+
+        /// <summary>
+        /// Sets what the simulated earbuds do wrong next.
+        /// </summary>
+        public void Simulate(bool silent, bool frameOutOfOrder, bool wrongFunction)
+        {
+            GalnoZo.MemoryModules.DongleSimulation.Silent = silent;
+            GalnoZo.MemoryModules.DongleSimulation.FrameOutOfOrder = frameOutOfOrder;
+            GalnoZo.MemoryModules.DongleSimulation.WrongFunction = wrongFunction;
+        }
+
         /// <summary>
         /// Adds a product of the old service for the devices' library (4660) with other keys,
         /// with a library file when given one to copy.
@@ -122,20 +137,22 @@ namespace Part004.Tests
         /// Writes the left device through the old service while its progress is read as the
         /// front end reads it; answers the progress values seen, the last after the write.
         /// </summary>
-        public int[] WriteLeftWithProgress()
+        public int[] WriteLeftWithProgress(bool newService)
         {
+            Func<ResultEntity> write = () => newService ? new GalnoZo.Business.ApiServiceNewDelegate().WriteParm(new ConnectEntity { CommunicationPort = 0 }) : new GalnoZo.Business.ApiServiceDelegate().WriteParm(new ConnectEntity { CommunicationPort = 0 });
+            Func<ResultEntity> schedule = () => newService ? new GalnoZo.Business.ApiServiceNewDelegate().GetDownloadSchedule() : new GalnoZo.Business.ApiServiceDelegate().GetDownloadSchedule();
             List<int> seen = new List<int>();
-            System.Threading.Tasks.Task<ResultEntity> write = System.Threading.Tasks.Task.Run(() => new GalnoZo.Business.ApiServiceDelegate().WriteParm(new ConnectEntity { CommunicationPort = 0 }));
-            while (!write.IsCompleted)
+            System.Threading.Tasks.Task<ResultEntity> writing = System.Threading.Tasks.Task.Run(write);
+            while (!writing.IsCompleted)
             {
-                seen.Add(int.Parse(new GalnoZo.Business.ApiServiceDelegate().GetDownloadSchedule().data));
+                seen.Add(int.Parse(schedule().data));
                 System.Threading.Thread.Sleep(5);
             }
-            if (write.Result.data != "1")
+            if (writing.Result.data != "1")
             {
-                throw new Exception(write.Result.message);
+                throw new Exception(writing.Result.message);
             }
-            seen.Add(int.Parse(new GalnoZo.Business.ApiServiceDelegate().GetDownloadSchedule().data));
+            seen.Add(int.Parse(schedule().data));
             return seen.ToArray();
         }
     }

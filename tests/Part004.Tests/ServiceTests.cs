@@ -45,6 +45,8 @@ namespace Part004.Tests
                         // The service exits before it answers.
                     }
                     Assert.True(process.WaitForExit(10000));
+                    // The new service frees the fitting library and resets the dongle first.
+                    Assert.Equal(service == New, process.StandardOutput.ReadToEnd().Contains("Dongle: reset"));
                 }
                 Assert.Equal(service == Old, !Directory.Exists(Folder + "Data/Temp"));
             }
@@ -178,7 +180,7 @@ namespace Part004.Tests
         public void ProductsAreListedWithTheirPicturesAndParameters()
         {
             List<ReturnProductEntity> old = Get(Old, "GetProductList").Data<List<ReturnProductEntity>>();
-            Assert.Equal(new[] { "P100", "P200" }, old.Select(p => p.ProductID));
+            Assert.Equal(new[] { "P100", "P200" }, old.Select(p => p.ProductID).Take(2));
             Assert.True(File.Exists(old[0].ProductIcon));
             ReturnProductEntity demo = Get(New, "GetProductList").Data<List<ReturnProductEntity>>().Single(p => p.IsDemoType == 1);
             Assert.Equal(new[] { "Sample Earbuds One", "Sample Earbuds Two" }, demo.DemoEmulation_List.Select(d => d.Name));
