@@ -4,6 +4,7 @@ using GalnoZo.DAL;
 using GalnoZo.Properties;
 using System;
 using System.IO;
+using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Threading;
 
@@ -47,17 +48,21 @@ namespace GalnoZo
             string root = "http://127.0.0.1:" + port + "/";
             WebServiceHost[] hosts =
             {
-                new WebServiceHost(typeof(ApiServiceDelegate), new Uri(root + "ApiService/")),
-                new WebServiceHost(typeof(ApiServiceNewDelegate), new Uri(root + "ApiServiceNew/"))
+                Host(typeof(ApiServiceDelegate), typeof(IApiServiceDelegate), root + "ApiService/"),
+                Host(typeof(ApiServiceNewDelegate), typeof(IApiServiceNewDelegate), root + "ApiServiceNew/")
             };
-            foreach (WebServiceHost host in hosts)
-            {
-                host.Open();
-            }
             string listening = string.Format("Listening on {0}ApiService/ and {0}ApiServiceNew/ (data in {1})", root, BasicConstant.DB_File);
             Loger.instance.Value.Info(listening);
             Console.WriteLine(listening);
             return hosts;
+        }
+
+        private static WebServiceHost Host(Type service, Type contract, string address)
+        {
+            WebServiceHost host = new WebServiceHost(service, new Uri(address));
+            host.AddServiceEndpoint(contract, new WebHttpBinding(), string.Empty);
+            host.Open();
+            return host;
         }
 
         /// <summary>
