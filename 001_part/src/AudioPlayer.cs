@@ -165,7 +165,9 @@ public class AudioPlayer
     {
         get
         {
-            return dataStream.Position - (bufferSize - bufferFree);
+            // The device counts in 3-byte words, so the queued amount can exceed what was read by
+            // up to 2 bytes; the position never falls below the start of the stream.
+            return Math.Max(0, dataStream.Position - (bufferSize - bufferFree));
         }
         set
         {

@@ -31,10 +31,12 @@ namespace Part001.Tests
             }
         }
 
-        [Fact]
-        public void PlayStreamsTheFileAndStopsByItselfAtTheEnd()
+        [Theory]
+        [InlineData(30000)]
+        [InlineData(5000)] // one FIFO fill, not a whole number of the programmer's 3-byte words
+        public void PlayStreamsTheFileAndStopsByItselfAtTheEnd(int length)
         {
-            using (var ui = new FormDriver(FormDriver.MakeFile(30000)))
+            using (var ui = new FormDriver(FormDriver.MakeFile(length)))
             {
                 ui.Click("buttonPlay");
                 Assert.False(ui.Get<Button>("buttonPlay").Enabled);
@@ -42,9 +44,12 @@ namespace Part001.Tests
                 Assert.Contains("volume L=26527 R=26527", ui.Output);
                 Assert.True(ui.WaitUntil(() => ui.Get<ProgressBar>("progressBarFIFOState").Value > 0, 1));
                 Assert.True(ui.WaitUntil(() => ui.Get<Button>("buttonPlay").Enabled, 5));
-                Assert.Contains("player STOPPED (", ui.Output);
                 Assert.EndsWith("audio disabled" + Environment.NewLine + "NOAHlink: connected to the device" + Environment.NewLine, ui.Output);
-                Assert.Equal(30000, ui.Player.DataStream.Position);
+                Assert.Contains("player STOPPED (", ui.Output);
+                Assert.Equal(length, ui.Player.DataStream.Position);
+                ui.Scroll("trackBarSeek", 0);
+                ui.Click("buttonPlay");
+                Assert.False(ui.Get<Button>("buttonPlay").Enabled);
             }
         }
 
