@@ -220,8 +220,8 @@ namespace GalnoZo.MemoryModules
     }
 
     /// <summary>
-    /// Simulated earbuds: the fitting of each ear and memory, a tone, mute and volume control,
-    /// usage statistics and a trial period.
+    /// Simulated earbuds: the fitting of each ear and memory, a tone, usage statistics and a trial
+    /// period; volume control and mute are only printed.
     /// </summary>
     internal class Earbuds
     {
