@@ -60,14 +60,15 @@ namespace GalnoZo.MemoryModules
 {
     /// <summary>
     /// What a test may do to the simulated earbuds: keep them from answering, or spoil their next
-    /// answer with a frame out of order (they then send it again from the first frame) or with
-    /// another function.
+    /// answer with a frame out of order (they then send it again from the first frame), with
+    /// another function, or by breaking it off after its first frame.
     /// </summary>
     public static class DongleSimulation
     {
         public static bool Silent;
         public static bool FrameOutOfOrder;
         public static bool WrongFunction;
+        public static bool FirstFrameOnly;
     }
 
     internal class Dongle
@@ -211,6 +212,12 @@ namespace GalnoZo.MemoryModules
                 Console.WriteLine("Dongle: frame 2 of {0} lost, the earbuds send again", frames.Count);
                 Send(0x01, 0x802E, frames[0]);
                 Send(0x01, 0x802E, frames[2 % frames.Count]);
+            }
+            if (DongleSimulation.FirstFrameOnly && frames.Count > 1)
+            {
+                DongleSimulation.FirstFrameOnly = false;
+                Console.WriteLine("Dongle: the answer breaks off after frame 1 of {0}", frames.Count);
+                frames.RemoveRange(1, frames.Count - 1);
             }
             foreach (byte[] part in frames)
             {

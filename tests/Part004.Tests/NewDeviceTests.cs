@@ -129,6 +129,11 @@ namespace Part004.Tests
             Personalize_Info read = Post(New, "GetPersonalize_Info", new Personalize_Info { CustomerID = fitting.CustomerID, ProductID = "900", TryOutUID = "101" }).Data<Personalize_Info>();
             Assert.Equal(4, read.FittingGlobal.GMid_L[2]);
             Assert.Equal(3, read.FittingMode[1].Volume_L);
+
+            // An answer that breaks off times out, and the next read starts again from frame 1.
+            Started.Value.Simulate(false, false, false, true);
+            Assert.Equal(2, Post(New, "ReadDeviceData", new ConnectEntity { CommunicationPort = 0, CustomerID = fitting.CustomerID }).code);
+            Assert.Equal(1, Post(New, "ReadDeviceData", new ConnectEntity { CommunicationPort = 0, CustomerID = fitting.CustomerID }).code);
         }
 
         [Fact]

@@ -113,8 +113,9 @@ namespace Part004.Tests
         /// <summary>
         /// Sets what the simulated earbuds do wrong next.
         /// </summary>
-        public void Simulate(bool silent, bool frameOutOfOrder, bool wrongFunction)
+        public void Simulate(bool silent, bool frameOutOfOrder, bool wrongFunction, bool firstFrameOnly = false)
         {
+            GalnoZo.MemoryModules.DongleSimulation.FirstFrameOnly = firstFrameOnly;
             GalnoZo.MemoryModules.DongleSimulation.Silent = silent;
             GalnoZo.MemoryModules.DongleSimulation.FrameOutOfOrder = frameOutOfOrder;
             GalnoZo.MemoryModules.DongleSimulation.WrongFunction = wrongFunction;

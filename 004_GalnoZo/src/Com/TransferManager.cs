@@ -413,8 +413,11 @@ namespace GalnoZo.Com
                     }
                     if (!isReceiveFinish)
                     {
-                        // Set before throwing so that frames arriving late are ignored.
+                        // Set before throwing so that frames arriving late are ignored, and the
+                        // packets already taken are dropped so the next exchange starts at packet 1.
                         isReceiveFinish = true;
+                        current_packet_index = 0;
+                        received_data_offset = 0;
                         throw new Exception("Operation timeout. The device did not respond. Please try again.");
                     }
                     GetByte = new byte[recvBigData_len];
