@@ -173,15 +173,18 @@ namespace GalnoZo.Com
                     {
                         arrValues[i] = recvBuf[i];
                     }
-                    System.Data.DataRow dr = dtRecv.NewRow();
-                    // rowId always increases, which lets GetRerult return the newest replies
-                    // first.
-                    dr[0] = rowIndex++;
-                    dr[1] = recvtag1;
-                    dr[2] = recvtag2;
-                    dr[3] = arrValues;
-                    dr[4] = recvNumBytes;
-                    dtRecv.Rows.Add(dr);
+                    lock (dtRecv)
+                    {
+                        System.Data.DataRow dr = dtRecv.NewRow();
+                        // rowId always increases, which lets GetRerult return the newest replies
+                        // first.
+                        dr[0] = rowIndex++;
+                        dr[1] = recvtag1;
+                        dr[2] = recvtag2;
+                        dr[3] = arrValues;
+                        dr[4] = recvNumBytes;
+                        dtRecv.Rows.Add(dr);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -211,9 +214,9 @@ namespace GalnoZo.Com
             {
                 if (count > get_count) return null;
                 System.Threading.Thread.Sleep(300);
-                // Selecting on a copy keeps the query off the table the receive thread is adding
-                // to.
-                drs = dtRecv.Copy().Select("tag1=" + RecvTag1 + " and tag2=" + RecvTag2, "rowId desc");
+                // The receive thread adds rows under the same lock, so the table is locked while
+                // it is copied or rows are removed; the query then runs on the copy.
+                lock (dtRecv) drs = dtRecv.Copy().Select("tag1=" + RecvTag1 + " and tag2=" + RecvTag2, "rowId desc");
                 if (drs == null || drs.Length == 0)
                 {
                     return GetRerult(RecvTag1, RecvTag2, get_count, count + 1);
@@ -227,7 +230,7 @@ namespace GalnoZo.Com
                         recv.recv_bytes = Tool.ToInt(dr["size"]);
                         lst.Add(recv);
                         // The matching row is removed by rowId from the live table, not the copy.
-                        for (int i = 0; i < dtRecv.Rows.Count; i++)
+                        lock (dtRecv) for (int i = 0; i < dtRecv.Rows.Count; i++)
                         {
                             if (dtRecv.Rows[i]["rowId"].ToString() == dr["rowId"].ToString())
                             {
