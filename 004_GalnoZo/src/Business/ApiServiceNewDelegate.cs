@@ -1222,6 +1222,7 @@ namespace GalnoZo.Business
                             productParmNew.Formula_Default = item.Formula_Default;
                             productParmNew.SceneAI_Default = item.SceneAI_Default;
                             productParmNew.SpecialFlag_Default = item.SpecialFlag_Default;
+                            productParmNew.ImpulseSuppress_Default = item.ImpulseSuppress_Default;
                             productParmNew.MicDirection_Default = item.MicDirection_Default;
                             break;
                         }
