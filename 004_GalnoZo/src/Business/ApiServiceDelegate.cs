@@ -1034,9 +1034,9 @@ namespace GalnoZo.Business
                     return null;
                 }
 
-                FileStream fileStream = new FileStream(TempFileName, System.IO.FileMode.Open);
+                FileStream fileStream = new FileStream(TempFileName, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
-                WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
+                WebOperationContext.Current.OutgoingResponse.ContentType = StrFileName.EndsWith(".png") ? "image/png" : "image/jpeg";
                 return fileStream;
 
             }
