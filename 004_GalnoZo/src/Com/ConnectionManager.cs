@@ -39,12 +39,12 @@ namespace GalnoZo.Com
             {
                 if (port == 0)
                 {
-                    // The field is cleared even when no adaptor was open.
-                    if (this._LCommAdaptor != null) this._LCommAdaptor.CloseDevice(); this._LCommAdaptor = null;
+                    // The field is cleared even when no adaptor was open or its close fails.
+                    try { if (this._LCommAdaptor != null) this._LCommAdaptor.CloseDevice(); } finally { this._LCommAdaptor = null; }
                 }
                 else
                 {
-                    if (this._RCommAdaptor != null) this._RCommAdaptor.CloseDevice(); this._RCommAdaptor = null;
+                    try { if (this._RCommAdaptor != null) this._RCommAdaptor.CloseDevice(); } finally { this._RCommAdaptor = null; }
                 }
             }
             catch { }
