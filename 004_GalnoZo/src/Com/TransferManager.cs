@@ -355,8 +355,9 @@ namespace GalnoZo.Com
                     if (fit_para_header.len > 0)
                         Buffer.BlockCopy(def_value, offset, value, 8, fit_para_header.len);
                     // Only the header plus the used data bytes go out, not the whole 456-byte
-                    // buffer.
-                    SendData(0x1, 0x2E, fit_para_header.len + FIT_FRAME_LEN, value, 1);
+                    // buffer. A frame that fails to go out ends the transfer with its error.
+                    errorMessage = SendData(0x1, 0x2E, fit_para_header.len + FIT_FRAME_LEN, value, 1);
+                    if (errorMessage != string.Empty) break;
                     offset += fit_para_header.len;
                     value = null;
                     // Short gap between frames.
@@ -402,7 +403,8 @@ namespace GalnoZo.Com
                         GetRerult(0x10, 0x8009);
                     }
                     catch { }
-                    SendBigData(len, def_value, IpAddress);
+                    errMessage = SendBigData(len, def_value, IpAddress);
+                    if (errMessage != string.Empty) throw new Exception(errMessage);
                     int timeOutCount = 0;
 
                     while (true)
@@ -470,7 +472,8 @@ namespace GalnoZo.Com
                         GetRerult(0x10, 0x8009);
                     }
                     catch { }
-                    SendBigData(len, def_value, IpAddress);
+                    errMessage = SendBigData(len, def_value, IpAddress);
+                    if (errMessage != string.Empty) throw new Exception(errMessage);
                     int timeOutCount = 0;
 
                     while (true)
