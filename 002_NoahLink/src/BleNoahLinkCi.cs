@@ -737,9 +737,10 @@ namespace NoahLink
                 try
                 {
                     // Each scan replaces the previous result and handler, so only the newest scan
-                    // collects found devices.
+                    // collects found devices; the earlier handler is removed first.
                     if (IsValid())
                     {
+                        CpDevice.OnScannedDevicesUpdates -= DeviceFoundHandler;
                         LastScan = new ScanResult(m_iScanOption);
                         DeviceFoundHandler = new EventHandler<ScannedDeviceUpdateEventArgs>(LastScan.DeviceFoundEvent);
                         CpDevice.OnScannedDevicesUpdates += DeviceFoundHandler;
@@ -759,8 +760,8 @@ namespace NoahLink
                     if (IsValid())
                     {
                         CpDevice.StopScanning();
-                        // Removes the handler stored by the latest StartScan; a handler from an
-                        // earlier scan stays attached if StartScan ran twice.
+                        // Removes the handler stored by the latest StartScan, the only one
+                        // attached.
                         CpDevice.OnScannedDevicesUpdates -= DeviceFoundHandler;
                     }
                 }
