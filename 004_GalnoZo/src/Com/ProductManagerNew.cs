@@ -88,7 +88,7 @@ namespace GalnoZo.Com
             {
                 throw new Exception(error);
             }
-            List<DongelRecvEntity> reply = TransferManager.Instance.GetRerult(0x10, tag2 | 0x8000);
+            List<DongelRecvEntity> reply = TransferManager.Instance.GetResult(0x10, tag2 | 0x8000);
             if (reply == null || reply.Count == 0)
             {
                 throw new Exception("The Bluetooth dongle did not answer.");

@@ -58,7 +58,7 @@ namespace GalnoZo.Com
         /// <summary>
         /// Runs forever on the background thread started by Init. Each received frame is routed by
         /// its tag pair: big-data frames, link state and scan results are handled here, and other
-        /// tag 18 frames are dropped. Everything else is queued for GetRerult.
+        /// tag 18 frames are dropped. Everything else is queued for GetResult.
         /// </summary>
         private void GetData()
         {
@@ -84,7 +84,7 @@ namespace GalnoZo.Com
                     // 长数据包
                     if (recvtag1 == 1 && recvtag2 == 0x802E)
                     {
-                        GetBigDataRerult(recvBuf, recvNumBytes);
+                        GetBigDataResult(recvBuf, recvNumBytes);
                         continue;
                     }
 
@@ -176,7 +176,7 @@ namespace GalnoZo.Com
                     lock (dtRecv)
                     {
                         System.Data.DataRow dr = dtRecv.NewRow();
-                        // rowId always increases, which lets GetRerult return the newest replies
+                        // rowId always increases, which lets GetResult return the newest replies
                         // first.
                         dr[0] = rowIndex++;
                         dr[1] = recvtag1;
@@ -205,9 +205,8 @@ namespace GalnoZo.Com
         /// <param name="get_count"></param>
         /// <param name="count"></param>
         /// <returns></returns>
-        public List<Entity.DongelRecvEntity> GetRerult(int RecvTag1, int RecvTag2, int get_count = 7, int count = 0)
+        public List<Entity.DongelRecvEntity> GetResult(int RecvTag1, int RecvTag2, int get_count = 7, int count = 0)
         {
-            string errMessage = string.Empty;
             System.Data.DataRow[] drs = null;
             List<Entity.DongelRecvEntity> lst = new List<Entity.DongelRecvEntity>();
             try
@@ -219,7 +218,7 @@ namespace GalnoZo.Com
                 lock (dtRecv) drs = dtRecv.Copy().Select("tag1=" + RecvTag1 + " and tag2=" + RecvTag2, "rowId desc");
                 if (drs == null || drs.Length == 0)
                 {
-                    return GetRerult(RecvTag1, RecvTag2, get_count, count + 1);
+                    return GetResult(RecvTag1, RecvTag2, get_count, count + 1);
                 }
                 if (drs != null && drs.Length > 0)
                 {
@@ -350,10 +349,10 @@ namespace GalnoZo.Com
                 {
                     value = new byte[456];//帧头8字节，实际最大有效数据448字节
                     fit_para_header.index_pack = Tool.ToByte(i);
-                    fit_para_header.len = Tool.ToShort((len - offset) > 448 ? 448 : (len - offset));
-                    Buffer.BlockCopy(Tool.StructToBytes(fit_para_header), 0, value, 0, 8);
+                    fit_para_header.len = Tool.ToShort((len - offset) > MAX_VALID_LEN ? MAX_VALID_LEN : (len - offset));
+                    Buffer.BlockCopy(Tool.StructToBytes(fit_para_header), 0, value, 0, FIT_FRAME_LEN);
                     if (fit_para_header.len > 0)
-                        Buffer.BlockCopy(def_value, offset, value, 8, fit_para_header.len);
+                        Buffer.BlockCopy(def_value, offset, value, FIT_FRAME_LEN, fit_para_header.len);
                     // Only the header plus the used data bytes go out, not the whole 456-byte
                     // buffer. A frame that fails to go out ends the transfer with its error.
                     errorMessage = SendData(0x1, 0x2E, fit_para_header.len + FIT_FRAME_LEN, value, 1);
@@ -392,7 +391,7 @@ namespace GalnoZo.Com
             {
                 try
                 {
-                    // Arms the receiver. GetBigDataRerult ignores frames while this is true.
+                    // Arms the receiver. GetBigDataResult ignores frames while this is true.
                     isReceiveFinish = false;
                     byte[] GetByte = null;
                     try
@@ -400,7 +399,7 @@ namespace GalnoZo.Com
                         // Opens the exchange with the device at IpAddress and waits for the 0x8009
                         // reply. Failures here are ignored and the block is sent anyway.
                         SendData(0x10, 0x9, 6, Tool.HexStringToByteArray(IpAddress));
-                        GetRerult(0x10, 0x8009);
+                        GetResult(0x10, 0x8009);
                     }
                     catch { }
                     errMessage = SendBigData(len, def_value, IpAddress);
@@ -445,7 +444,7 @@ namespace GalnoZo.Com
                         // Always runs, even on timeout, and closes the exchange with 0x10/0xA,
                         // waiting for 0x800A.
                         SendData(0x10, 0xA, 6, Tool.HexStringToByteArray(IpAddress));
-                        GetRerult(0x10, 0x800A);
+                        GetResult(0x10, 0x800A);
                     }
                     catch { }
                 }
@@ -469,7 +468,7 @@ namespace GalnoZo.Com
                     try
                     {
                         SendData(0x10, 0x9, 6, Tool.HexStringToByteArray(IpAddress));
-                        GetRerult(0x10, 0x8009);
+                        GetResult(0x10, 0x8009);
                     }
                     catch { }
                     errMessage = SendBigData(len, def_value, IpAddress);
@@ -501,7 +500,7 @@ namespace GalnoZo.Com
                     try
                     {
                         SendData(0x10, 0xA, 6, Tool.HexStringToByteArray(IpAddress));
-                        GetRerult(0x10, 0x800A);
+                        GetResult(0x10, 0x800A);
                     }
                     catch { }
                 }
@@ -513,7 +512,7 @@ namespace GalnoZo.Com
         /// </summary>
         /// <param name="recvData"></param>
         /// <param name="len"></param>
-        public void GetBigDataRerult(byte[] recvData, int len)
+        public void GetBigDataResult(byte[] recvData, int len)
         {
             //已经退出了
             if (isReceiveFinish) return;
