@@ -266,8 +266,8 @@ namespace Part004.Tests
             var header = new fit_para_header_t { magic_data = 0x5A5A, data_type = 0, sum_pack = 3, index_pack = 2, len = 448 };
             byte[] bytes = Tool.StructToBytes(header);
             Assert.Equal(8, bytes.Length);
-            Assert.Equal(header, (fit_para_header_t)Tool.BytesToStuct(bytes, typeof(fit_para_header_t)));
-            Assert.Null(Tool.BytesToStuct(new byte[7], typeof(fit_para_header_t)));
+            Assert.Equal(header, (fit_para_header_t)Tool.BytesToStruct(bytes, typeof(fit_para_header_t)));
+            Assert.Null(Tool.BytesToStruct(new byte[7], typeof(fit_para_header_t)));
         }
     }
 }

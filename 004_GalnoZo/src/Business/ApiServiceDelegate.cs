@@ -91,7 +91,7 @@ namespace GalnoZo.Business
                 }
 
                 DALUtlity objDALUtlity = new DALUtlity();
-                if (!objDALUtlity.InserCustomer_Info(info))
+                if (!objDALUtlity.InsertCustomer_Info(info))
                 {
                     objResultEntity.code = 2;
                     objResultEntity.message = string.Format("Fail to add new client.");

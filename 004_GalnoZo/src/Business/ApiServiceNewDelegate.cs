@@ -104,7 +104,7 @@ namespace GalnoZo.Business
                     return result;
                 }
                 DALNewUtlity dalNewUtlity = new DALNewUtlity();
-                bool bl = dalNewUtlity.InserCustomer_Info(info);
+                bool bl = dalNewUtlity.InsertCustomer_Info(info);
                 if (!bl)
                 {
                     result.code = 2;

@@ -248,9 +248,9 @@ namespace GalnoZo.Com
                     throw new Exception("Returned type does not match the invoked type.");
                 }
 
-                // The whole 32 KB buffer is converted to T by Tool.BytesToStuct, whatever the
+                // The whole 32 KB buffer is converted to T by Tool.BytesToStruct, whatever the
                 // length of the reply.
-                var obj = Convert.ChangeType(Tool.BytesToStuct(byte_function_result, typeof(T)), typeof(T));
+                var obj = Convert.ChangeType(Tool.BytesToStruct(byte_function_result, typeof(T)), typeof(T));
                 return (T)obj;
 
             }

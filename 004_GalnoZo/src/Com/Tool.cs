@@ -66,7 +66,7 @@ namespace GalnoZo.Com
         /// <summary>
         /// The structure read from the start of the bytes; null when there are too few.
         /// </summary>
-        public static object BytesToStuct(byte[] bytes, Type type)
+        public static object BytesToStruct(byte[] bytes, Type type)
         {
             int size = Marshal.SizeOf(type);
             if (bytes == null || bytes.Length < size)

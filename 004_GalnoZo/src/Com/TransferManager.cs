@@ -524,7 +524,7 @@ namespace GalnoZo.Com
 
             try
             {
-                object obj = Tool.BytesToStuct(recvData, typeof(fit_para_header_t));
+                object obj = Tool.BytesToStruct(recvData, typeof(fit_para_header_t));
                 if (obj == null) return;
                 fit_para_header_t fit_para_header = (fit_para_header_t)obj;
 

@@ -134,7 +134,7 @@ namespace GalnoZo.DAL
         #endregion
 
         #region Clients
-        public bool InserCustomer_Info(Customer_Info info)
+        public bool InsertCustomer_Info(Customer_Info info)
         {
             string now = Now();
             return SQLHelp.ExecuteNonQuery("INSERT INTO Customer_Info (ID, Name, Gender, Birthday, Phone, Cantact, Address, Notes, Time, CreateTime) VALUES (@ID, @Name, @Gender, @Birthday, @Phone, @Cantact, @Address, @Notes, @Time, @CreateTime)",
@@ -211,7 +211,7 @@ namespace GalnoZo.DAL
         {
             List<SQLiteParameter> parms;
             string where = CustomerFilter(parm, out parms);
-            return Convert.ToInt32(SQLHelp.ExcuteScalar("SELECT COUNT(*) FROM Customer_Info" + where, parms.ToArray()));
+            return Convert.ToInt32(SQLHelp.ExecuteScalar("SELECT COUNT(*) FROM Customer_Info" + where, parms.ToArray()));
         }
         #endregion
 

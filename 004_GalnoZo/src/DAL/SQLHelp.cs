@@ -396,7 +396,7 @@ namespace GalnoZo.DAL
         /// </summary>
         /// <param name="strSqlText"></param>
         /// <returns></returns>
-        public static object ExcuteScalar(string strSqlText)
+        public static object ExecuteScalar(string strSqlText)
         {
             try
             {
@@ -415,7 +415,7 @@ namespace GalnoZo.DAL
             }
             catch (Exception E)
             {
-                Loger.instance.Value.Error("ExcuteScalar(string strSqlText)：" + strSqlText + " , error：" + E.Message, E);
+                Loger.instance.Value.Error("ExecuteScalar(string strSqlText)：" + strSqlText + " , error：" + E.Message, E);
                 throw E;
             }
         }
@@ -425,7 +425,7 @@ namespace GalnoZo.DAL
         /// </summary>
         /// <param name="strSqlText"></param>
         /// <returns></returns>
-        public static object ExcuteScalar(string strSqlText,SQLiteParameter[] parms)
+        public static object ExecuteScalar(string strSqlText,SQLiteParameter[] parms)
         {
             try
             {
@@ -445,7 +445,7 @@ namespace GalnoZo.DAL
             }
             catch (Exception E)
             {
-                Loger.instance.Value.Error("ExcuteScalar(string strSqlText)：" + strSqlText + " error：" + E.Message, E);
+                Loger.instance.Value.Error("ExecuteScalar(string strSqlText)：" + strSqlText + " error：" + E.Message, E);
                 throw E;
             }
         }
