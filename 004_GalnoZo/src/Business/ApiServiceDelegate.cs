@@ -453,7 +453,7 @@ namespace GalnoZo.Business
                         DataTable objGLowDataTableL = objDALUtlity.GetPersonalizeArray_Info(objPersonalize_Info.CustomerID, "");
                         foreach (DataRow objGLowData in objGLowDataTableL.Rows)
                         {
-                            string sColureType = objGLowData["columnType"].ToString();
+                            string sColumnType = objGLowData["columnType"].ToString();
                             int[] iArrayList = new int[] {
                                 Tool.ToInt(objGLowData["ArrayOne"],0),
                                 Tool.ToInt(objGLowData["ArrayTwo"],0),
@@ -464,14 +464,14 @@ namespace GalnoZo.Business
                                 Tool.ToInt(objGLowData["ArraySeven"],0),
                                 Tool.ToInt(objGLowData["ArrayEight"],0),
                             };
-                            if (sColureType == "GLow_L") { objFittingGlobal.GLow_L = iArrayList; }
-                            else if (sColureType == "GLow_R") { objFittingGlobal.GLow_R = iArrayList; }
-                            else if (sColureType == "GMid_L") { objFittingGlobal.GMid_L = iArrayList; }
-                            else if (sColureType == "GMid_R") { objFittingGlobal.GMid_R = iArrayList; }
-                            else if (sColureType == "GHigh_L") { objFittingGlobal.GHigh_L = iArrayList; }
-                            else if (sColureType == "GHigh_R") { objFittingGlobal.GHigh_R = iArrayList; }
-                            else if (sColureType == "MPO_L") { objFittingGlobal.MPO_L = iArrayList; }
-                            else if (sColureType == "MPO_R") { objFittingGlobal.MPO_R = iArrayList; }
+                            if (sColumnType == "GLow_L") { objFittingGlobal.GLow_L = iArrayList; }
+                            else if (sColumnType == "GLow_R") { objFittingGlobal.GLow_R = iArrayList; }
+                            else if (sColumnType == "GMid_L") { objFittingGlobal.GMid_L = iArrayList; }
+                            else if (sColumnType == "GMid_R") { objFittingGlobal.GMid_R = iArrayList; }
+                            else if (sColumnType == "GHigh_L") { objFittingGlobal.GHigh_L = iArrayList; }
+                            else if (sColumnType == "GHigh_R") { objFittingGlobal.GHigh_R = iArrayList; }
+                            else if (sColumnType == "MPO_L") { objFittingGlobal.MPO_L = iArrayList; }
+                            else if (sColumnType == "MPO_R") { objFittingGlobal.MPO_R = iArrayList; }
                         }
                         outInfo.FittingGlobal = objFittingGlobal;
 
@@ -578,8 +578,8 @@ namespace GalnoZo.Business
                         FittingGlobal objFittingGlobal = new FittingGlobal();
                         objFittingGlobal.SpecialFlag_L = 0;
                         objFittingGlobal.SpecialFlag_R = 0;
-                        objFittingGlobal.SceneAI_L = 0; ;
-                        objFittingGlobal.SceneAI_R = 0; ;
+                        objFittingGlobal.SceneAI_L = 0;
+                        objFittingGlobal.SceneAI_R = 0;
                         objFittingGlobal.Experienced = -1;
                         if (objProductParmEntity != null)
                         {
@@ -1285,13 +1285,13 @@ namespace GalnoZo.Business
                     return objResultEntity;
                 }
 
-                string olgLevel = string.Empty;
-                ProductManager.Instance.ValidationDeviceData(objConnectEntity.CommunicationPort, ref olgLevel);
-                if (!string.IsNullOrEmpty(olgLevel))
+                string message = string.Empty;
+                ProductManager.Instance.ValidationDeviceData(objConnectEntity.CommunicationPort, ref message);
+                if (!string.IsNullOrEmpty(message))
                 {
                     
                     objResultEntity.code = 1;
-                    objResultEntity.message = olgLevel;
+                    objResultEntity.message = message;
                     objResultEntity.data = "3";
                     return objResultEntity;
                 }
@@ -1783,9 +1783,9 @@ namespace GalnoZo.Business
                 objFittingGlobal.GLow_L = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 objFittingGlobal.GLow_R = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 objFittingGlobal.GMid_L = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                objFittingGlobal.GMid_R = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 }; ;
+                objFittingGlobal.GMid_R = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 objFittingGlobal.GHigh_L = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                objFittingGlobal.GHigh_R = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 }; ;
+                objFittingGlobal.GHigh_R = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 objFittingGlobal.MPO_L = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 objFittingGlobal.MPO_R = new int[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                 personalizeInfo.FittingGlobal = objFittingGlobal;

@@ -519,48 +519,48 @@ namespace GalnoZo.Business
                         fittingGlobal.Volume_Control = GalnoZo.Com.Tool.ToInt(dataRow["Volume_Control"], 0);
                         fittingGlobal.Sound_Volume = GalnoZo.Com.Tool.ToInt(dataRow["Sound_Volume"], 0);
                         fittingGlobal.Usage_Statistics = GalnoZo.Com.Tool.ToInt(dataRow["Usage_Statistics"], 0);
-                        DataTable dataArryTable = dalNewUtlity.GetPersonalizeArray_Info(objPersonalize_Info.CustomerID, string.Empty);
+                        DataTable dataArrayTable = dalNewUtlity.GetPersonalizeArray_Info(objPersonalize_Info.CustomerID, string.Empty);
                         // Each array row carries a columnType tag that picks which 8-value curve
                         // it fills. Unknown tags are skipped. A curve with no row stays null in
                         // the JSON rather than becoming eight zeros.
-                        foreach (DataRow rowTemp in dataArryTable.Rows)
+                        foreach (DataRow rowTemp in dataArrayTable.Rows)
                         {
-                            string Type = rowTemp["columnType"].ToString();
+                            string columnType = rowTemp["columnType"].ToString();
                             // The sixth value comes from the column named ArrayFix, and the eight
                             // columns map in order to indexes 0 through 7.
                             int[] infoArray = new int[8] { GalnoZo.Com.Tool.ToInt(rowTemp["ArrayOne"], 0), GalnoZo.Com.Tool.ToInt(rowTemp["ArrayTwo"], 0),
                                     GalnoZo.Com.Tool.ToInt(rowTemp["ArrayThree"], 0), GalnoZo.Com.Tool.ToInt(rowTemp["ArrayFour"], 0),
                                      GalnoZo.Com.Tool.ToInt(rowTemp["ArrayFive"], 0), GalnoZo.Com.Tool.ToInt(rowTemp["ArrayFix"], 0),
                                      GalnoZo.Com.Tool.ToInt(rowTemp["ArraySeven"], 0), GalnoZo.Com.Tool.ToInt(rowTemp["ArrayEight"], 0)};
-                            if (Type == "GLow_L")
+                            if (columnType == "GLow_L")
                             {
                                 fittingGlobal.GLow_L = infoArray;
                             }
-                            else if (Type == "GLow_R")
+                            else if (columnType == "GLow_R")
                             {
                                 fittingGlobal.GLow_R = infoArray;
                             }
-                            else if (Type == "GMid_L")
+                            else if (columnType == "GMid_L")
                             {
                                 fittingGlobal.GMid_L = infoArray;
                             }
-                            else if (Type == "GMid_R")
+                            else if (columnType == "GMid_R")
                             {
                                 fittingGlobal.GMid_R = infoArray;
                             }
-                            else if (Type == "GHigh_L")
+                            else if (columnType == "GHigh_L")
                             {
                                 fittingGlobal.GHigh_L = infoArray;
                             }
-                            else if (Type == "GHigh_R")
+                            else if (columnType == "GHigh_R")
                             {
                                 fittingGlobal.GHigh_R = infoArray;
                             }
-                            else if (Type == "MPO_L")
+                            else if (columnType == "MPO_L")
                             {
                                 fittingGlobal.MPO_L = infoArray;
                             }
-                            else if (Type == "MPO_R")
+                            else if (columnType == "MPO_R")
                             {
                                 fittingGlobal.MPO_R = infoArray;
                             }
@@ -1300,7 +1300,7 @@ namespace GalnoZo.Business
 
                 // A single fixed interface name is reported, whatever hardware is present.
                 strInterfaceList = "LordarioHearlink Wireless";
-                result.data = "[{\"name\":\"" + @strInterfaceList + "\"}]";
+                result.data = "[{\"name\":\"" + strInterfaceList + "\"}]";
 
             }
             catch (Exception ex)
@@ -2067,7 +2067,7 @@ namespace GalnoZo.Business
                     result.data = "2";
                     return result;
                 }
-                bool bl = ProductManagerNew.Instance.Connect(objConnectEntity.CommunicationPort, objConnectEntity.Programmer, objConnectEntity.IP); ;
+                bool bl = ProductManagerNew.Instance.Connect(objConnectEntity.CommunicationPort, objConnectEntity.Programmer, objConnectEntity.IP);
                 if (!bl)
                 {
                     result.message = "Exception in device connection.";

@@ -59,7 +59,7 @@ namespace GalnoZo.Com
             try
             {
                 _productmanager = productManager;
-                SDLib.IDeviceInfo device1 = null;
+                SDLib.IDeviceInfo deviceInfo = null;
                 if (port == SDLib.CommunicationPort.kLeft)
                 {
                     if (this._LCommAdaptor != null)
@@ -70,7 +70,7 @@ namespace GalnoZo.Com
                     this._LCommAdaptor = _productmanager.CreateCommunicationInterface(programmer, port, "");
                     // Makes the library verify NVM writes on this link.
                     this._LCommAdaptor.VerifyNvmWrites = true;
-                    device1 = this._LCommAdaptor.DetectDevice();
+                    deviceInfo = this._LCommAdaptor.DetectDevice();
                 }
                 else
                 {
@@ -81,15 +81,15 @@ namespace GalnoZo.Com
                     }
                     this._RCommAdaptor = _productmanager.CreateCommunicationInterface(programmer, port, "");
                     this._RCommAdaptor.VerifyNvmWrites = true;
-                    device1 = this._RCommAdaptor.DetectDevice();
+                    deviceInfo = this._RCommAdaptor.DetectDevice();
                 }
-                if (device1 == null)
+                if (deviceInfo == null)
                 {
-                    ThrowErrMessage(("Fail to detect the device."));
+                    ThrowErrMessage("Fail to detect the device.");
                 }
                 // The device counts as the selected product only when its library id, as a string,
                 // equals the product's LibraryID.
-                if (objProductEntity.LibraryID != device1.LibraryId.ToString())
+                if (objProductEntity.LibraryID != deviceInfo.LibraryId.ToString())
                 {
                     ThrowErrMessage("The device does not match the selected product. Please check and select the correct product for the device.");
                 }

@@ -33,7 +33,7 @@ namespace GalnoZo.DAL
         {
             // The path is put straight into the connection string. A path that contains a
             // semicolon would therefore be read as a separate connection-string keyword.
-            return new SQLiteConnection(("data source=" + m_strConnectionString));
+            return new SQLiteConnection("data source=" + m_strConnectionString);
         }
         /// <summary>
         /// 查询
