@@ -164,17 +164,7 @@ namespace NoahLink
             else
             {
                 uint n = (uint)((NoahLinkAdaptor*)adaptor)->ManufacturingDataLength;
-                uint rtn;
-                if (max_n <= n)
-                {
-                    rtn = max_n;
-                }
-                else
-                {
-                    rtn = n;
-                }
-
-                max_n = rtn;
+                max_n = Math.Min(max_n, n);
                 for (uint i = 0; i < max_n; i++)
                 {
                     data[i] = ((NoahLinkAdaptor*)adaptor)->m_ManufacturingData[i];
@@ -239,16 +229,7 @@ namespace NoahLink
 
         public static unsafe bool BleNoahLinkCommunicationAdaptor_SupportV2(void* adaptor)
         {
-            bool rc;
-            if (((NoahLinkAdaptor*)adaptor)->CommAdaptorSupportV2())
-            {
-                rc = true;
-            }
-            else
-            {
-                rc = false;
-            }
-            return rc;
+            return ((NoahLinkAdaptor*)adaptor)->CommAdaptorSupportV2();
         }
 
         public static unsafe uint BleNoahLinkCommunicationAdaptor_Send2MTU(void* adaptor)
@@ -377,8 +358,8 @@ namespace NoahLink
         #region Nested Types
         public unsafe partial struct NoahLinkAdaptor
         {
-            private const LedPattern DisconnectedLedPattern = (LedPattern)3;
-            private const LedPattern ReceivedLedPattern = (LedPattern)4;
+            private const LedPattern DisconnectedLedPattern = LedPattern.Disconnected;
+            private const LedPattern ReceivedLedPattern = LedPattern.Received;
 
             internal IntPtr m_hServiceUuid;
 
