@@ -11,13 +11,13 @@ namespace SDLib
         kChirpSaturated
     }
 
+    /// <summary>
+    /// ChipId mixes small decimal codes with hex values, so a new member must not reuse an
+    /// existing number; -1 marks an undetected chip.
+    /// </summary>
     public enum ChipId
     {
         kUnknownChipId = -1,
-        /// <summary>
-        /// ChipId mixes small decimal codes with hex values, so a new member must not reuse an
-        /// existing number; -1 marks an undetected chip.
-        /// </summary>
         kParagonChipId = 68,
         kDuetChipId = 64,
         kFoundationChipId = 65,
@@ -29,12 +29,12 @@ namespace SDLib
         kNP5ChipId = 6
     }
 
+    /// <summary>
+    /// Left and right select which ear's device the adaptor talks to.
+    /// </summary>
     public enum CommunicationPort
     {
         kLeft,
-        /// <summary>
-        /// Left and right select which ear's device the adaptor talks to.
-        /// </summary>
         kRight
     }
 
