@@ -8,7 +8,7 @@ using static Part004.Tests.Service;
 namespace Part004.Tests
 {
     /// <summary>
-    /// The old service's device jobs, on the simulated hearing aids of the device library
+    /// The old service's device operations, on the simulated hearing aids of the device library
     /// stand-in.
     /// </summary>
     public class DeviceTests

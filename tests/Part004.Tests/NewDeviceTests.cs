@@ -9,8 +9,8 @@ using static Part004.Tests.Service;
 namespace Part004.Tests
 {
     /// <summary>
-    /// The new service's device jobs, on the simulated dongle and earbuds and the fitting library
-    /// of the stand-in.
+    /// The new service's device operations, on the simulated dongle and earbuds and the fitting
+    /// library of the stand-in.
     /// </summary>
     public class NewDeviceTests : IDisposable
     {
