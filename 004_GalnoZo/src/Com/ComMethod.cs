@@ -10,12 +10,11 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
-/// <summary>
-/// 指配算法,软件框架方法类
-/// </summary>
-/// <returns></returns>
 namespace GalnoZo.Com
 {
+    /// <summary>
+    /// 指配算法,软件框架方法类
+    /// </summary>
     public class ComMethod
     {
         #region 加载客户听力数据
