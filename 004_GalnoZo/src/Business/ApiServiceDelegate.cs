@@ -450,19 +450,19 @@ namespace GalnoZo.Business
                         objFittingGlobal.SceneAI_R = Tool.ToInt(objDataRow["SceneAI_R"], 0);
                         objFittingGlobal.Experienced = Tool.ToInt(objDataRow["Experience_Level"], 1);
                         objFittingGlobal.Formula= Tool.ToInt(objDataRow["Prescription_Formula"], 0);
-                        DataTable objGLowDataTableL = objDALUtlity.GetPersonalizeArray_Info(objPersonalize_Info.CustomerID, "");
-                        foreach (DataRow objGLowData in objGLowDataTableL.Rows)
+                        DataTable objArrayDataTable = objDALUtlity.GetPersonalizeArray_Info(objPersonalize_Info.CustomerID, "");
+                        foreach (DataRow objArrayData in objArrayDataTable.Rows)
                         {
-                            string sColumnType = objGLowData["columnType"].ToString();
+                            string sColumnType = objArrayData["columnType"].ToString();
                             int[] iArrayList = new int[] {
-                                Tool.ToInt(objGLowData["ArrayOne"],0),
-                                Tool.ToInt(objGLowData["ArrayTwo"],0),
-                                Tool.ToInt(objGLowData["ArrayThree"],0),
-                                Tool.ToInt(objGLowData["ArrayFour"],0),
-                                Tool.ToInt(objGLowData["ArrayFive"],0),
-                                Tool.ToInt(objGLowData["ArrayFix"],0),
-                                Tool.ToInt(objGLowData["ArraySeven"],0),
-                                Tool.ToInt(objGLowData["ArrayEight"],0),
+                                Tool.ToInt(objArrayData["ArrayOne"],0),
+                                Tool.ToInt(objArrayData["ArrayTwo"],0),
+                                Tool.ToInt(objArrayData["ArrayThree"],0),
+                                Tool.ToInt(objArrayData["ArrayFour"],0),
+                                Tool.ToInt(objArrayData["ArrayFive"],0),
+                                Tool.ToInt(objArrayData["ArrayFix"],0),
+                                Tool.ToInt(objArrayData["ArraySeven"],0),
+                                Tool.ToInt(objArrayData["ArrayEight"],0),
                             };
                             if (sColumnType == "GLow_L") { objFittingGlobal.GLow_L = iArrayList; }
                             else if (sColumnType == "GLow_R") { objFittingGlobal.GLow_R = iArrayList; }
@@ -518,9 +518,9 @@ namespace GalnoZo.Business
                         }
                         outInfo.FittingMode = FittingModeList;
 
-                        DataTable objPersonalizeGLowLDataTableL = objDALUtlity.GetFeedBackArray_Info(objPersonalize_Info.CustomerID, "");
+                        DataTable objFeedBackDataTable = objDALUtlity.GetFeedBackArray_Info(objPersonalize_Info.CustomerID, "");
                         FeedBack objFeedBack = new FeedBack();
-                        foreach (DataRow objFeedBackInfo in objPersonalizeGLowLDataTableL.Rows)
+                        foreach (DataRow objFeedBackInfo in objFeedBackDataTable.Rows)
                         {
                             string sFeedBackType = objFeedBackInfo["ColumnType"].ToString();
                             double[] dArrayList = new double[] {
@@ -701,8 +701,8 @@ namespace GalnoZo.Business
                 }
 
                 DALUtlity objDALUtlity = new DALUtlity();
-                DataTable objGLowDataTableL = objDALUtlity.GetFeedBackArray_Info(objSelectParm.CustomerID, "");
-                if (objGLowDataTableL == null || objGLowDataTableL.Rows.Count == 0)
+                DataTable objFeedBackDataTable = objDALUtlity.GetFeedBackArray_Info(objSelectParm.CustomerID, "");
+                if (objFeedBackDataTable == null || objFeedBackDataTable.Rows.Count == 0)
                 {
                     objDALUtlity.InsertFeedBack_Info(objSelectParm.CustomerID);
                 }
