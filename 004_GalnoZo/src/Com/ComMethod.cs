@@ -45,8 +45,8 @@ namespace GalnoZo.Com
                 {
                     string columnType = rw["columnType"].ToString();
                     // Air, bone and audiometry curves keep nulls so that untested points stay
-                    // distinct. Mask curves use HearAir, where a missing value becomes 0.
-                    int?[] NullHearAir = new int?[] { Tool.ToIntNullAble(rw["ArrayOne"]),
+                    // distinct. Mask curves use the int copy, where a missing value becomes 0.
+                    int?[] nullableCurve = new int?[] { Tool.ToIntNullAble(rw["ArrayOne"]),
                                                 Tool.ToIntNullAble(rw["ArrayTwo"]),
                                                 Tool.ToIntNullAble(rw["ArrayThree"]),
                                                 Tool.ToIntNullAble(rw["ArrayFour"]),
@@ -55,7 +55,7 @@ namespace GalnoZo.Com
                                                 Tool.ToIntNullAble(rw["ArraySeven"]),
                                                 Tool.ToIntNullAble(rw["ArrayEight"])};
 
-                    int[] HearAir = new int[] { Tool.ToInt(rw["ArrayOne"],0),
+                    int[] curve = new int[] { Tool.ToInt(rw["ArrayOne"],0),
                                                 Tool.ToInt(rw["ArrayTwo"],0),
                                                 Tool.ToInt(rw["ArrayThree"],0),
                                                 Tool.ToInt(rw["ArrayFour"],0),
@@ -66,43 +66,43 @@ namespace GalnoZo.Com
 
                     if (columnType == "HearingAir_L")
                     {
-                        hearData.HearingAir_L = NullHearAir;
+                        hearData.HearingAir_L = nullableCurve;
                     }
                     else if (columnType == "HearingAir_R")
                     {
-                        hearData.HearingAir_R = NullHearAir;
+                        hearData.HearingAir_R = nullableCurve;
                     }
                     else if (columnType == "HearingBone_L")
                     {
-                        hearData.HearingBone_L = NullHearAir;
+                        hearData.HearingBone_L = nullableCurve;
                     }
                     else if (columnType == "HearingBone_R")
                     {
-                        hearData.HearingBone_R = NullHearAir;
+                        hearData.HearingBone_R = nullableCurve;
                     }
                     else if (columnType == "MaskAir_L")
                     {
-                        hearData.MaskAir_L = HearAir;
+                        hearData.MaskAir_L = curve;
                     }
                     else if (columnType == "MaskAir_R")
                     {
-                        hearData.MaskAir_R = HearAir;
+                        hearData.MaskAir_R = curve;
                     }
                     else if (columnType == "MaskBone_L")
                     {
-                        hearData.MaskBone_L = HearAir;
+                        hearData.MaskBone_L = curve;
                     }
                     else if (columnType == "MaskBone_R")
                     {
-                        hearData.MaskBone_R = HearAir;
+                        hearData.MaskBone_R = curve;
                     }
                     else if (columnType == "Audiometry_L")
                     {
-                        audiometry.Audiometry_L = NullHearAir;
+                        audiometry.Audiometry_L = nullableCurve;
                     }
                     else if (columnType == "Audiometry_R")
                     {
-                        audiometry.Audiometry_R = NullHearAir;
+                        audiometry.Audiometry_R = nullableCurve;
                     }
                 }
 
