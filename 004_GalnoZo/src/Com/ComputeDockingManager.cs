@@ -13,7 +13,7 @@ namespace GalnoZo.Com
     public class ComputeDockingManager
     {
         public static ComputeDockingManager instance;
-        private IntPtr m_intPtr = IntPtr.Zero;
+        private IntPtr m_handle = IntPtr.Zero;
 
         /// <summary>
         /// 创建算法通信接口
@@ -100,7 +100,7 @@ namespace GalnoZo.Com
                 m_voxctrl_create = m_MemoryModule.GetProcDelegate<voxctrl_create>("voxctrl_create");
                 // This handle is required by voxctrl_init, voxctrl_call, voxctrl_rsp and
                 // voxctrl_release.
-                m_intPtr = m_voxctrl_create();
+                m_handle = m_voxctrl_create();
                 InitLibrary();
             }
             catch (Exception ex)
@@ -127,7 +127,7 @@ namespace GalnoZo.Com
                 try
                 {
                     voxctrl_init m_voxctrl_init = m_MemoryModule.GetProcDelegate<voxctrl_init>("voxctrl_init");
-                    m_voxctrl_init(m_intPtr);
+                    m_voxctrl_init(m_handle);
                 }
                 catch { }
             }
@@ -144,7 +144,7 @@ namespace GalnoZo.Com
                 {
                     voxctrl_release m_voxctrl_release = m_MemoryModule.GetProcDelegate<voxctrl_release>("voxctrl_release");
                     // The handle goes by ref so the native release can update it.
-                    m_voxctrl_release(ref m_intPtr);
+                    m_voxctrl_release(ref m_handle);
                 }
                 catch { }
 
@@ -180,7 +180,7 @@ namespace GalnoZo.Com
                 // Passing element 0 by ref hands the native side a pointer into each managed
                 // array. It may write at most 32 KB of results and 4096 send bytes, and it reports
                 // the used send length in send_bytes.
-                V_CALL_RET_T result = m_voxctrl_call(m_intPtr, func_type, func_data, ref byte_result_data[0], ref
+                V_CALL_RET_T result = m_voxctrl_call(m_handle, func_type, func_data, ref byte_result_data[0], ref
                     byte_bytesend_data[0], ref send_bytes);
                 if (result == V_CALL_RET_T.V_CALL_RET_SUCCEED)
                 {
@@ -234,7 +234,7 @@ namespace GalnoZo.Com
                 int obj_func_type = 0;
                 // recv_data must not be null, since its full Length is passed as the received byte
                 // count.
-                V_RSP_RET_T result = m_voxctrl_rsp(m_intPtr, recv_data, recv_data.Length, ref obj_func_type,
+                V_RSP_RET_T result = m_voxctrl_rsp(m_handle, recv_data, recv_data.Length, ref obj_func_type,
                     ref byte_function_result[0]);
                 if (result != V_RSP_RET_T.V_RSP_RET_SUCCEED)
                 {
@@ -273,7 +273,7 @@ namespace GalnoZo.Com
                 voxctrl_rsp m_voxctrl_rsp = m_MemoryModule.GetProcDelegate<voxctrl_rsp>("voxctrl_rsp");
                 byte_function_result = new byte[32 * 1024];
                 int obj_func_type = 0;
-                V_RSP_RET_T result = m_voxctrl_rsp(m_intPtr, recv_data, recv_data.Length, ref obj_func_type,
+                V_RSP_RET_T result = m_voxctrl_rsp(m_handle, recv_data, recv_data.Length, ref obj_func_type,
                     ref byte_function_result[0]);
                 if (result != V_RSP_RET_T.V_RSP_RET_SUCCEED)
                 {

@@ -393,7 +393,7 @@ namespace GalnoZo.Com
                 {
                     // Arms the receiver. GetBigDataResult ignores frames while this is true.
                     isReceiveFinish = false;
-                    byte[] GetByte = null;
+                    byte[] reply = null;
                     try
                     {
                         // Opens the exchange with the device at IpAddress and waits for the 0x8009
@@ -424,14 +424,14 @@ namespace GalnoZo.Com
                         received_data_offset = 0;
                         throw new Exception("Operation timeout. The device did not respond. Please try again.");
                     }
-                    GetByte = new byte[recvBigData_len];
-                    Buffer.BlockCopy(recvBigData, 0, GetByte, 0, recvBigData_len);
+                    reply = new byte[recvBigData_len];
+                    Buffer.BlockCopy(recvBigData, 0, reply, 0, recvBigData_len);
                     current_packet_index = 0;
                     received_data_offset = 0;
                     // Clears the reassembly state so the next exchange starts at packet 1.
                     Array.Clear(recvBigData, 0, recvBigData.Length);
                     recvBigData_len = 0;
-                    return GetByte;
+                    return reply;
                 }
                 catch (Exception ex)
                 {
