@@ -566,50 +566,50 @@ namespace GalnoZo.Business
                             }
                         }
                         info.FittingGlobal = fittingGlobal;
-                        List<FittingMode> fittingModelList = new List<FittingMode>();
+                        List<FittingMode> fittingModeList = new List<FittingMode>();
                         // Modes are returned in the row order the DAL gives, and their count is
                         // whatever is stored. The default branch always produces exactly 8 modes.
                         DataTable dataModeTable = dalNewUtlity.GetPersonalizeMode_Info(objPersonalize_Info.CustomerID, string.Empty);
                         foreach (DataRow row in dataModeTable.Rows)
                         {
-                            FittingMode fitModel = new FittingMode();
-                            fitModel.Volume_L = GalnoZo.Com.Tool.ToInt(row["Volume_L"], 0);
-                            fitModel.Volume_R = GalnoZo.Com.Tool.ToInt(row["Volume_R"], 0);
-                            fitModel.Sharpness_L = GalnoZo.Com.Tool.ToInt(row["Sharpness_L"], 0);
-                            fitModel.Sharpness_R = GalnoZo.Com.Tool.ToInt(row["Sharpness_R"], 0);
-                            fitModel.OwnVoice_L = GalnoZo.Com.Tool.ToInt(row["OwnVoice_L"], 0);
-                            fitModel.OwnVoice_R = GalnoZo.Com.Tool.ToInt(row["OwnVoice_R"], 0);
-                            fitModel.LoudOptimize_L = GalnoZo.Com.Tool.ToInt(row["LoudOptimize_L"], 0);
-                            fitModel.LoudOptimize_R = GalnoZo.Com.Tool.ToInt(row["LoudOptimize_R"], 0);
-                            fitModel.SoftOptimize_L = GalnoZo.Com.Tool.ToInt(row["SoftOptimize_L"], 0);
-                            fitModel.SoftOptimize_R = GalnoZo.Com.Tool.ToInt(row["SoftOptimize_R"], 0);
-                            fitModel.VibrateOcclude_L = GalnoZo.Com.Tool.ToInt(row["VibrateOcclude_L"], 0);
-                            fitModel.VibrateOcclude_R = GalnoZo.Com.Tool.ToInt(row["VibrateOcclude_R"], 0);
-                            fitModel.Loudness_L = GalnoZo.Com.Tool.ToInt(row["Loudness_L"], 0);
-                            fitModel.Loudness_R = GalnoZo.Com.Tool.ToInt(row["Loudness_R"], 0);
-                            fitModel.Clarity_L = GalnoZo.Com.Tool.ToInt(row["Clarity_L"], 0);
-                            fitModel.Clarity_R = GalnoZo.Com.Tool.ToInt(row["Clarity_R"], 0);
-                            fitModel.Echo_L = GalnoZo.Com.Tool.ToInt(row["Echo_L"], 0);
-                            fitModel.Echo_R = GalnoZo.Com.Tool.ToInt(row["Echo_R"], 0);
-                            fitModel.RustlingNoise_L = GalnoZo.Com.Tool.ToInt(row["RustlingNoise_L"], 0);
-                            fitModel.RustlingNoise_R = GalnoZo.Com.Tool.ToInt(row["RustlingNoise_R"], 0);
-                            fitModel.Nasality_L = GalnoZo.Com.Tool.ToInt(row["Nasality_L"], 0);
-                            fitModel.Nasality_R = GalnoZo.Com.Tool.ToInt(row["Nasality_R"], 0);
-                            fitModel.BuzzingNoise_L = GalnoZo.Com.Tool.ToInt(row["BuzzingNoise_L"], 0);
-                            fitModel.BuzzingNoise_R = GalnoZo.Com.Tool.ToInt(row["BuzzingNoise_R"], 0);
-                            fitModel.FeedbackSuppress_L = GalnoZo.Com.Tool.ToInt(row["FeedbackSuppress_L"], 0);
-                            fitModel.FeedbackSuppress_R = GalnoZo.Com.Tool.ToInt(row["FeedbackSuppress_R"], 0);
-                            fitModel.NoiseSuppress_L = GalnoZo.Com.Tool.ToInt(row["NoiseSuppress_L"], 0);
-                            fitModel.NoiseSuppress_R = GalnoZo.Com.Tool.ToInt(row["NoiseSuppress_R"], 0);
-                            fitModel.ImpulseSuppress_L = GalnoZo.Com.Tool.ToInt(row["ImpulseSuppress_L"], 0);
-                            fitModel.ImpulseSuppress_R = GalnoZo.Com.Tool.ToInt(row["ImpulseSuppress_R"], 0);
-                            fitModel.WindSuppress_L = GalnoZo.Com.Tool.ToInt(row["WindSuppress_L"], 0);
-                            fitModel.WindSuppress_R = GalnoZo.Com.Tool.ToInt(row["WindSuppress_R"], 0);
-                            fitModel.MicDirection_L = GalnoZo.Com.Tool.ToInt(row["MicDirection_L"], 0);
-                            fitModel.MicDirection_R = GalnoZo.Com.Tool.ToInt(row["MicDirection_R"], 0);
-                            fittingModelList.Add(fitModel);
+                            FittingMode fittingMode = new FittingMode();
+                            fittingMode.Volume_L = GalnoZo.Com.Tool.ToInt(row["Volume_L"], 0);
+                            fittingMode.Volume_R = GalnoZo.Com.Tool.ToInt(row["Volume_R"], 0);
+                            fittingMode.Sharpness_L = GalnoZo.Com.Tool.ToInt(row["Sharpness_L"], 0);
+                            fittingMode.Sharpness_R = GalnoZo.Com.Tool.ToInt(row["Sharpness_R"], 0);
+                            fittingMode.OwnVoice_L = GalnoZo.Com.Tool.ToInt(row["OwnVoice_L"], 0);
+                            fittingMode.OwnVoice_R = GalnoZo.Com.Tool.ToInt(row["OwnVoice_R"], 0);
+                            fittingMode.LoudOptimize_L = GalnoZo.Com.Tool.ToInt(row["LoudOptimize_L"], 0);
+                            fittingMode.LoudOptimize_R = GalnoZo.Com.Tool.ToInt(row["LoudOptimize_R"], 0);
+                            fittingMode.SoftOptimize_L = GalnoZo.Com.Tool.ToInt(row["SoftOptimize_L"], 0);
+                            fittingMode.SoftOptimize_R = GalnoZo.Com.Tool.ToInt(row["SoftOptimize_R"], 0);
+                            fittingMode.VibrateOcclude_L = GalnoZo.Com.Tool.ToInt(row["VibrateOcclude_L"], 0);
+                            fittingMode.VibrateOcclude_R = GalnoZo.Com.Tool.ToInt(row["VibrateOcclude_R"], 0);
+                            fittingMode.Loudness_L = GalnoZo.Com.Tool.ToInt(row["Loudness_L"], 0);
+                            fittingMode.Loudness_R = GalnoZo.Com.Tool.ToInt(row["Loudness_R"], 0);
+                            fittingMode.Clarity_L = GalnoZo.Com.Tool.ToInt(row["Clarity_L"], 0);
+                            fittingMode.Clarity_R = GalnoZo.Com.Tool.ToInt(row["Clarity_R"], 0);
+                            fittingMode.Echo_L = GalnoZo.Com.Tool.ToInt(row["Echo_L"], 0);
+                            fittingMode.Echo_R = GalnoZo.Com.Tool.ToInt(row["Echo_R"], 0);
+                            fittingMode.RustlingNoise_L = GalnoZo.Com.Tool.ToInt(row["RustlingNoise_L"], 0);
+                            fittingMode.RustlingNoise_R = GalnoZo.Com.Tool.ToInt(row["RustlingNoise_R"], 0);
+                            fittingMode.Nasality_L = GalnoZo.Com.Tool.ToInt(row["Nasality_L"], 0);
+                            fittingMode.Nasality_R = GalnoZo.Com.Tool.ToInt(row["Nasality_R"], 0);
+                            fittingMode.BuzzingNoise_L = GalnoZo.Com.Tool.ToInt(row["BuzzingNoise_L"], 0);
+                            fittingMode.BuzzingNoise_R = GalnoZo.Com.Tool.ToInt(row["BuzzingNoise_R"], 0);
+                            fittingMode.FeedbackSuppress_L = GalnoZo.Com.Tool.ToInt(row["FeedbackSuppress_L"], 0);
+                            fittingMode.FeedbackSuppress_R = GalnoZo.Com.Tool.ToInt(row["FeedbackSuppress_R"], 0);
+                            fittingMode.NoiseSuppress_L = GalnoZo.Com.Tool.ToInt(row["NoiseSuppress_L"], 0);
+                            fittingMode.NoiseSuppress_R = GalnoZo.Com.Tool.ToInt(row["NoiseSuppress_R"], 0);
+                            fittingMode.ImpulseSuppress_L = GalnoZo.Com.Tool.ToInt(row["ImpulseSuppress_L"], 0);
+                            fittingMode.ImpulseSuppress_R = GalnoZo.Com.Tool.ToInt(row["ImpulseSuppress_R"], 0);
+                            fittingMode.WindSuppress_L = GalnoZo.Com.Tool.ToInt(row["WindSuppress_L"], 0);
+                            fittingMode.WindSuppress_R = GalnoZo.Com.Tool.ToInt(row["WindSuppress_R"], 0);
+                            fittingMode.MicDirection_L = GalnoZo.Com.Tool.ToInt(row["MicDirection_L"], 0);
+                            fittingMode.MicDirection_R = GalnoZo.Com.Tool.ToInt(row["MicDirection_R"], 0);
+                            fittingModeList.Add(fittingMode);
                         }
-                        info.FittingMode = fittingModelList;
+                        info.FittingMode = fittingModeList;
                     }
                     else
                     {
@@ -704,61 +704,61 @@ namespace GalnoZo.Business
                         fittingGlobal.MPO_L = new int[8];
                         fittingGlobal.MPO_R = new int[8];
                         info.FittingGlobal = fittingGlobal;
-                        List<FittingMode> fittingModelList = new List<FittingMode>();
+                        List<FittingMode> fittingModeList = new List<FittingMode>();
                         // Exactly 8 modes are built, and MicDirection_Default is indexed per mode.
                         // If the product lists 3 mic defaults, modes 0 to 2 get them and modes 3
                         // to 7 get 0. ImpulseSuppress takes its product default only in modes that
                         // have a mic default. In the other modes it is 0 as well.
                         for (int i = 0; i < 8; i++)
                         {
-                            FittingMode fitModel = new FittingMode();
-                            fitModel.Volume_L = 0;
-                            fitModel.Volume_R = 0;
-                            fitModel.Sharpness_L = 0;
-                            fitModel.Sharpness_R = 0;
-                            fitModel.OwnVoice_L = 0;
-                            fitModel.OwnVoice_R = 0;
-                            fitModel.LoudOptimize_L = 0;
-                            fitModel.LoudOptimize_R = 0;
-                            fitModel.SoftOptimize_L = 0;
-                            fitModel.SoftOptimize_R = 0;
-                            fitModel.VibrateOcclude_L = 0;
-                            fitModel.VibrateOcclude_R = 0;
-                            fitModel.Loudness_L = 0;
-                            fitModel.Loudness_R = 0;
-                            fitModel.Clarity_L = 0;
-                            fitModel.Clarity_R = 0;
-                            fitModel.Echo_L = 0;
-                            fitModel.Echo_R = 0;
-                            fitModel.RustlingNoise_L = 0;
-                            fitModel.RustlingNoise_R = 0;
-                            fitModel.Nasality_L = 0;
-                            fitModel.Nasality_R = 0;
-                            fitModel.BuzzingNoise_L = 0;
-                            fitModel.BuzzingNoise_R = 0;
-                            fitModel.FeedbackSuppress_L = 0;
-                            fitModel.FeedbackSuppress_R = 0;
-                            fitModel.NoiseSuppress_L = 0;
-                            fitModel.NoiseSuppress_R = 0;
-                            fitModel.WindSuppress_L = 0;
-                            fitModel.WindSuppress_R = 0;
+                            FittingMode fittingMode = new FittingMode();
+                            fittingMode.Volume_L = 0;
+                            fittingMode.Volume_R = 0;
+                            fittingMode.Sharpness_L = 0;
+                            fittingMode.Sharpness_R = 0;
+                            fittingMode.OwnVoice_L = 0;
+                            fittingMode.OwnVoice_R = 0;
+                            fittingMode.LoudOptimize_L = 0;
+                            fittingMode.LoudOptimize_R = 0;
+                            fittingMode.SoftOptimize_L = 0;
+                            fittingMode.SoftOptimize_R = 0;
+                            fittingMode.VibrateOcclude_L = 0;
+                            fittingMode.VibrateOcclude_R = 0;
+                            fittingMode.Loudness_L = 0;
+                            fittingMode.Loudness_R = 0;
+                            fittingMode.Clarity_L = 0;
+                            fittingMode.Clarity_R = 0;
+                            fittingMode.Echo_L = 0;
+                            fittingMode.Echo_R = 0;
+                            fittingMode.RustlingNoise_L = 0;
+                            fittingMode.RustlingNoise_R = 0;
+                            fittingMode.Nasality_L = 0;
+                            fittingMode.Nasality_R = 0;
+                            fittingMode.BuzzingNoise_L = 0;
+                            fittingMode.BuzzingNoise_R = 0;
+                            fittingMode.FeedbackSuppress_L = 0;
+                            fittingMode.FeedbackSuppress_R = 0;
+                            fittingMode.NoiseSuppress_L = 0;
+                            fittingMode.NoiseSuppress_R = 0;
+                            fittingMode.WindSuppress_L = 0;
+                            fittingMode.WindSuppress_R = 0;
                             if (productParmNew != null && productParmNew.MicDirection_Default != null && productParmNew.MicDirection_Default.Length > i)
                             {
-                                fitModel.MicDirection_L = productParmNew.MicDirection_Default[i];
-                                fitModel.MicDirection_R = productParmNew.MicDirection_Default[i];
-                                fitModel.ImpulseSuppress_L = productParmNew.ImpulseSuppress_Default;
-                                fitModel.ImpulseSuppress_R = productParmNew.ImpulseSuppress_Default;
+                                fittingMode.MicDirection_L = productParmNew.MicDirection_Default[i];
+                                fittingMode.MicDirection_R = productParmNew.MicDirection_Default[i];
+                                fittingMode.ImpulseSuppress_L = productParmNew.ImpulseSuppress_Default;
+                                fittingMode.ImpulseSuppress_R = productParmNew.ImpulseSuppress_Default;
                             }
                             else
                             {
-                                fitModel.MicDirection_L = 0;
-                                fitModel.MicDirection_R = 0;
-                                fitModel.ImpulseSuppress_L = 0;
-                                fitModel.ImpulseSuppress_R = 0;
+                                fittingMode.MicDirection_L = 0;
+                                fittingMode.MicDirection_R = 0;
+                                fittingMode.ImpulseSuppress_L = 0;
+                                fittingMode.ImpulseSuppress_R = 0;
                             }
-                            fittingModelList.Add(fitModel);
+                            fittingModeList.Add(fittingMode);
                         }
-                        info.FittingMode = fittingModelList;
+                        info.FittingMode = fittingModeList;
                         // Clearing the pairing list is a side effect of reading fitting data when
                         // the stored record does not match the requested product.
                         ProductManagerNew.Instance.ClearBluetoothList(1);
@@ -1916,59 +1916,59 @@ namespace GalnoZo.Business
                 fittingGlobal.MPO_L = new int[8];
                 fittingGlobal.MPO_R = new int[8];
                 info.FittingGlobal = fittingGlobal;
-                List<FittingMode> fittingModelList = new List<FittingMode>();
+                List<FittingMode> fittingModeList = new List<FittingMode>();
                 // Always 8 modes. Mic direction and impulse defaults apply only to modes covered
                 // by MicDirection_Default, and the rest get 0.
                 for (int i = 0; i < 8; i++)
                 {
-                    FittingMode fitModel = new FittingMode();
-                    fitModel.Volume_L = 0;
-                    fitModel.Volume_R = 0;
-                    fitModel.Sharpness_L = 0;
-                    fitModel.Sharpness_R = 0;
-                    fitModel.OwnVoice_L = 0;
-                    fitModel.OwnVoice_R = 0;
-                    fitModel.LoudOptimize_L = 0;
-                    fitModel.LoudOptimize_R = 0;
-                    fitModel.SoftOptimize_L = 0;
-                    fitModel.SoftOptimize_R = 0;
-                    fitModel.VibrateOcclude_L = 0;
-                    fitModel.VibrateOcclude_R = 0;
-                    fitModel.Loudness_L = 0;
-                    fitModel.Loudness_R = 0;
-                    fitModel.Clarity_L = 0;
-                    fitModel.Clarity_R = 0;
-                    fitModel.Echo_L = 0;
-                    fitModel.Echo_R = 0;
-                    fitModel.RustlingNoise_L = 0;
-                    fitModel.RustlingNoise_R = 0;
-                    fitModel.Nasality_L = 0;
-                    fitModel.Nasality_R = 0;
-                    fitModel.BuzzingNoise_L = 0;
-                    fitModel.BuzzingNoise_R = 0;
-                    fitModel.FeedbackSuppress_L = 0;
-                    fitModel.FeedbackSuppress_R = 0;
-                    fitModel.NoiseSuppress_L = 0;
-                    fitModel.NoiseSuppress_R = 0;
-                    fitModel.WindSuppress_L = 0;
-                    fitModel.WindSuppress_R = 0;
+                    FittingMode fittingMode = new FittingMode();
+                    fittingMode.Volume_L = 0;
+                    fittingMode.Volume_R = 0;
+                    fittingMode.Sharpness_L = 0;
+                    fittingMode.Sharpness_R = 0;
+                    fittingMode.OwnVoice_L = 0;
+                    fittingMode.OwnVoice_R = 0;
+                    fittingMode.LoudOptimize_L = 0;
+                    fittingMode.LoudOptimize_R = 0;
+                    fittingMode.SoftOptimize_L = 0;
+                    fittingMode.SoftOptimize_R = 0;
+                    fittingMode.VibrateOcclude_L = 0;
+                    fittingMode.VibrateOcclude_R = 0;
+                    fittingMode.Loudness_L = 0;
+                    fittingMode.Loudness_R = 0;
+                    fittingMode.Clarity_L = 0;
+                    fittingMode.Clarity_R = 0;
+                    fittingMode.Echo_L = 0;
+                    fittingMode.Echo_R = 0;
+                    fittingMode.RustlingNoise_L = 0;
+                    fittingMode.RustlingNoise_R = 0;
+                    fittingMode.Nasality_L = 0;
+                    fittingMode.Nasality_R = 0;
+                    fittingMode.BuzzingNoise_L = 0;
+                    fittingMode.BuzzingNoise_R = 0;
+                    fittingMode.FeedbackSuppress_L = 0;
+                    fittingMode.FeedbackSuppress_R = 0;
+                    fittingMode.NoiseSuppress_L = 0;
+                    fittingMode.NoiseSuppress_R = 0;
+                    fittingMode.WindSuppress_L = 0;
+                    fittingMode.WindSuppress_R = 0;
                     if (productParmNew != null && productParmNew.MicDirection_Default != null && productParmNew.MicDirection_Default.Length > i)
                     {
-                        fitModel.MicDirection_L = productParmNew.MicDirection_Default[i];
-                        fitModel.MicDirection_R = productParmNew.MicDirection_Default[i];
-                        fitModel.ImpulseSuppress_L = productParmNew.ImpulseSuppress_Default;
-                        fitModel.ImpulseSuppress_R = productParmNew.ImpulseSuppress_Default;
+                        fittingMode.MicDirection_L = productParmNew.MicDirection_Default[i];
+                        fittingMode.MicDirection_R = productParmNew.MicDirection_Default[i];
+                        fittingMode.ImpulseSuppress_L = productParmNew.ImpulseSuppress_Default;
+                        fittingMode.ImpulseSuppress_R = productParmNew.ImpulseSuppress_Default;
                     }
                     else
                     {
-                        fitModel.MicDirection_L = 0;
-                        fitModel.MicDirection_R = 0;
-                        fitModel.ImpulseSuppress_L = 0;
-                        fitModel.ImpulseSuppress_R = 0;
+                        fittingMode.MicDirection_L = 0;
+                        fittingMode.MicDirection_R = 0;
+                        fittingMode.ImpulseSuppress_L = 0;
+                        fittingMode.ImpulseSuppress_R = 0;
                     }
-                    fittingModelList.Add(fitModel);
+                    fittingModeList.Add(fittingMode);
                 }
-                info.FittingMode = fittingModelList;
+                info.FittingMode = fittingModeList;
                 // A false return from the DAL gives code 2 with the same message used by
                 // UpdatePersonalize_Info.
                 bool bl = dalNewUtlity.InitProductData(info);
@@ -2217,16 +2217,10 @@ namespace GalnoZo.Business
 
             try
             {
-                bool bl = false;
-                if (ProductManagerNew.Instance._usbRemove)
-                {
-                    bl = true;
-                }
-
                 // The flag is read and then reset, so a removal is reported to one poll only and
                 // the next poll returns "0". The read and the reset are two separate steps on the
                 // shared singleton. A removal flagged between them is lost.
-                result.data = bl ? "1" : "0";
+                result.data = ProductManagerNew.Instance._usbRemove ? "1" : "0";
                 ProductManagerNew.Instance._usbRemove = false;
             }
             catch (Exception ex)
