@@ -130,8 +130,7 @@ namespace NoahLink
             }
             else
             {
-                NoahLinkAdaptor* noahLinkAdaptor = (NoahLinkAdaptor*)adaptor;
-                rssi = noahLinkAdaptor->Device.RSSI;
+                rssi = ((NoahLinkAdaptor*)adaptor)->Device.RSSI;
             }
             return rssi;
         }

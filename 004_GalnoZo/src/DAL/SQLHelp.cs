@@ -547,7 +547,6 @@ namespace GalnoZo.DAL
         /// <returns></returns>
         public static bool ExecuteUpdNonQuery(Dictionary<string, SQLiteParameter[]> dicSQL)
         {
-            bool bolResult = true;
             using (SQLiteConnection conn = GetConnection())
             {
                 SQLiteTransaction tran = null;
@@ -577,7 +576,7 @@ namespace GalnoZo.DAL
                         }
                         tran.Commit();
                     }
-                    return bolResult;
+                    return true;
                 }
                 catch (SQLiteException sqlN)
                 {
