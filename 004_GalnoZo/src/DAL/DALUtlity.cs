@@ -226,7 +226,7 @@ namespace GalnoZo.DAL
         /// </summary>
         public DataTable GetListeningArray_Info(string customerID, string columnType)
         {
-            return CurveRows("ListeningArray_Info", "columnType", customerID, columnType);
+            return CurveRows("ListeningArray_Info", customerID, columnType);
         }
 
         /// <summary>
@@ -259,10 +259,10 @@ namespace GalnoZo.DAL
             return values == null ? null : values.Select(v => (int?)v).ToArray();
         }
 
-        private static DataTable CurveRows(string table, string typeColumn, string customerID, string type)
+        private static DataTable CurveRows(string table, string customerID, string columnType)
         {
-            return SQLHelp.ExecuteQueryParas("SELECT * FROM " + table + " WHERE CustomerID = @CustomerID AND (@Type = '' OR " + typeColumn + " = @Type)",
-                new[] { P("@CustomerID", customerID), P("@Type", type ?? string.Empty) });
+            return SQLHelp.ExecuteQueryParas("SELECT * FROM " + table + " WHERE CustomerID = @CustomerID AND (@Type = '' OR columnType = @Type)",
+                new[] { P("@CustomerID", customerID), P("@Type", columnType ?? string.Empty) });
         }
 
         private static void AddCurve(Dictionary<string, SQLiteParameter[]> dicSQL, string table, string customerID, string columnType, int?[] values)
@@ -281,7 +281,7 @@ namespace GalnoZo.DAL
 
         public DataTable GetPersonalizeArray_Info(string customerID, string columnType)
         {
-            return CurveRows("PersonalizeArray_Info", "columnType", customerID, columnType);
+            return CurveRows("PersonalizeArray_Info", customerID, columnType);
         }
 
         /// <summary>
