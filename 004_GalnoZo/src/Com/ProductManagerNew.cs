@@ -390,9 +390,13 @@ namespace GalnoZo.Com
                     {
                         expected[name] = JsonConvert.SerializeObject(typeof(FittingGlobal).GetProperty(name + ear).GetValue(record.FittingGlobal) ?? new int[8]);
                     }
-                    foreach (string name in SideSettings.Select(n => n + ear).Concat(Settings))
+                    foreach (string name in SideSettings)
                     {
-                        expected[name.Replace(ear, string.Empty)] = typeof(FittingGlobal).GetProperty(name).GetValue(record.FittingGlobal).ToString();
+                        expected[name] = typeof(FittingGlobal).GetProperty(name + ear).GetValue(record.FittingGlobal).ToString();
+                    }
+                    foreach (string name in Settings)
+                    {
+                        expected[name] = typeof(FittingGlobal).GetProperty(name).GetValue(record.FittingGlobal).ToString();
                     }
                 }
                 foreach (KeyValuePair<string, string> value in expected)
